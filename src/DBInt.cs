@@ -6,7 +6,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Data;
-using DateTimeConv;
+using SPPC.CPConvertor;
 using System.Globalization;
 using System.Security.Principal;
 
@@ -188,10 +188,10 @@ namespace GaldaFen
                 command.Parameters.AddWithValue("IrTaxId", IrTaxId);
                 command.Parameters.AddWithValue("IsSandbox", boolVal);
                 command.Parameters.AddWithValue("Ins", Ins);
-                // inno is the ten characters from zero-based index 12 of the tax ID, read as
+                // inno is the ten characters from zero-based index 11 of the tax ID, read as
                 // hexadecimal; "00000000FF" there gives 255. An empty tax ID stores NULL, and a
                 // tax ID shorter than 22 characters throws and ends in the catch below.
-                command.Parameters.AddWithValue("inno", taxid == "" ? DBNull.Value : Convert.ToInt64(taxid.Substring(12, 10), 16));
+                command.Parameters.AddWithValue("inno", taxid == "" ? DBNull.Value : Convert.ToInt64(taxid.Substring(11, 10), 16));
                 command.Connection = conn;
                 int returnValue = command.ExecuteNonQuery();
                 conn.Close();

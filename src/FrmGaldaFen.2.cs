@@ -524,7 +524,7 @@ public partial class FrmGaldaFen : Form
                             "آماده سازی ارسال مجدد",
                             MessageBoxButtons.YesNo,
                             MessageBoxIcon.Warning,
-                            MessageBoxDefaultButton.Button4,
+                            MessageBoxDefaultButton.Button2,
                             MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) == DialogResult.Yes)
                     {
                         var note =
@@ -596,7 +596,7 @@ public partial class FrmGaldaFen : Form
                             "آماده سازی ارسال",
                             MessageBoxButtons.YesNo,
                             MessageBoxIcon.Warning,
-                            MessageBoxDefaultButton.Button4,
+                            MessageBoxDefaultButton.Button2,
                             MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) == DialogResult.Yes)
                     {
                         // Only the in-memory Header row changes; nothing is written to the

@@ -3,19 +3,14 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using TaxCollectData;
 using System.Data.SqlClient;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using TaxCollectData.Library;
 using TaxCollectData.Library.Business;
-using TaxCollectData.Library.Utils;
-using TaxCollectData.Library.Dto;
 using TaxCollectData.Library.Dto.Content;
 using TaxCollectData.Library.Dto.Transfer;
-using TaxCollectData.Library.Ui;
 using TaxCollectData.Library.Dto.Response;
 using System.IO.Compression;
 using System.Globalization;
@@ -39,7 +34,7 @@ namespace GaldaFen
             if (pdpManualCancel.PersianDate.ToString() == "")
             {
                 MessageBox.Show("لطفا تاریخ را انتخاب کنید.", "تاریخ ابطال",MessageBoxButtons.OK, MessageBoxIcon.Error,
-                    MessageBoxDefaultButton.Button4,
+                    MessageBoxDefaultButton.Button1,
                     MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                 return;
             }
@@ -133,7 +128,7 @@ namespace GaldaFen
                         if (httpResponse.Status == 500)
                         {
                             MessageBox.Show("سرور در دسترس نیست.", "خطای سامانه ...", MessageBoxButtons.OK, MessageBoxIcon.Error,
-                            MessageBoxDefaultButton.Button4,
+                            MessageBoxDefaultButton.Button1,
                             MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                             return;
                         }
@@ -144,7 +139,7 @@ namespace GaldaFen
                             "اینترنت خود را بررسی کنبد.\n" +
                             "در صورت فعال بودن وی پی ان باید آن را خاموش کنید.\n" +
                                 "از فعال بودن شناسه یکتا در کارپوشه خود اطمینان حاصل فرمایید.\n", "خطای سامانه ...", MessageBoxButtons.OK, MessageBoxIcon.Error,
-                                        MessageBoxDefaultButton.Button4,
+                                        MessageBoxDefaultButton.Button1,
                                         MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                             return;
                         }
@@ -607,7 +602,7 @@ namespace GaldaFen
             if (taxId.Length > 22 || taxId.Length < 22)
             {
                 MessageBox.Show("شماره منحصر به فرد مالیاتی معتبر نمی باشد.", "خطا", MessageBoxButtons.OK,
-                MessageBoxIcon.Error, MessageBoxDefaultButton.Button4, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
+                MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                 return;
             }
 
@@ -618,13 +613,13 @@ namespace GaldaFen
             if (result)
             {
                 MessageBox.Show("موضوع صورت حساب با موفقیت در تدبیر ثبت شد.", "ثبت تغییرات", MessageBoxButtons.OK,
-                          MessageBoxIcon.Information, MessageBoxDefaultButton.Button4, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
+                          MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                 Update_lastInvoice();
             }
             else
             {
                 MessageBox.Show("خطا در ثبت تغییرات موضوع صورت حساب.", "ثبت تغییرات", MessageBoxButtons.OK, MessageBoxIcon.Warning,
-                MessageBoxDefaultButton.Button4, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
+                MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
             }
         }
     }

@@ -64,7 +64,7 @@ namespace GaldaFen
                 // status that has no messages does nothing.
                 if (warningRows.Count() + rows.Count() > 0)
                 {
-                    MessageBox.Show(message, "... توجه", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button4, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
+                    MessageBox.Show(message, "... توجه", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                     return;
                 }
             }
@@ -410,7 +410,7 @@ namespace GaldaFen
                     string tempDebug = "";
                     // Inquiries run one at a time on a worker thread. Awaiting each one keeps the
                     // form responsive, and tempDebug is read only after that call has finished.
-                    await Task.Run(() => InquiryInvoice(UId, CurrentedHeader, uidAndFiscalId, ref tempDebug));
+                    await Task.Run(() => InquiryInvoice(uidAndFiscalId, CurrentedHeader, UId, referenceNumber, spid, fpid));
                     lblLog.Text += "\n btnInquiry_Click next step : " + tempDebug;
                     selectedRowCount++;
 

@@ -1,7 +1,4 @@
 using System.Data;
-using TaxCollectData.Library;
-using TaxCollectData.Library.Enums;
-using TaxCollectData.Library.Models;
 
 namespace GaldaFen
 {
@@ -31,7 +28,7 @@ namespace GaldaFen
                     // Both text that is not a number and a wrong number show the same error.
                     if (!int.TryParse(str, out int entered) || entered != pass)
                     {
-                        System.Windows.Forms.MessageBox.Show("رمز عبور صحیح نمی باشد.", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button4, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
+                        System.Windows.Forms.MessageBox.Show("رمز عبور صحیح نمی باشد.", "خطا", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                     }
                     else
                     {
@@ -189,7 +186,7 @@ namespace GaldaFen
                 // The message box appears only when at least one error or warning exists.
                 if (messageWarning.Count() + messageErrorRow.Count() > 0)
                 {
-                    MessageBox.Show(str, "... توجه", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button4, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
+                    MessageBox.Show(str, "... توجه", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
                 }
             }
             else if (e.ColumnIndex == 0)

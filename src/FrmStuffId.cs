@@ -1,8 +1,6 @@
 using System.Data;
 using Newtonsoft.Json;
-using SPPC.Tadbir.Utility.Internet;
-using MIVELIA.Tadbir.InternetService;
-using SPPC.CPConverter;
+using SPPC.CPConvertor;
 using CaptorModel.model;
 using Newtonsoft.Json.Linq;
 
@@ -72,7 +70,7 @@ public class FrmStuffId : Form
 		cmbFactorType.Enabled = cmbFpid.Enabled = (txtFactorNo.Enabled = false);
 		if (txtFactorNo.Text.Trim().Length == 0)
 		{
-			MessageBox.Show("شماره فاکتور را وارد کنید!", "اعتبار سنجی داده", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button4, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+			MessageBox.Show("شماره فاکتور را وارد کنید!", "اعتبار سنجی داده", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 			cmbFactorType.Enabled = cmbFpid.Enabled = (txtFactorNo.Enabled = true);
 			return;
 		}

@@ -63,7 +63,7 @@ public class FrmVerifyKeys : Form
 		publicKey = publicKey.Replace("-----END PUBLIC KEY-----", "");
 		publicKey = publicKey.Replace("\r\n", "");
 		privateKey = privateKey.Replace("\r\n", "");
-		RSACng rSACng = new RSACng();
+		RSA rSACng = RSA.Create();
 		RSACryptoServiceProvider rSACryptoServiceProvider = new RSACryptoServiceProvider();
 		try
 		{
@@ -80,7 +80,7 @@ public class FrmVerifyKeys : Form
 		}
 		catch
 		{
-			MessageBox.Show("ساختار کلید عمومی معتبر نمی باشد.", "ساختار کلید...", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button4, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+			MessageBox.Show("ساختار کلید عمومی معتبر نمی باشد.", "ساختار کلید...", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 			return;
 		}
 		try
@@ -93,18 +93,18 @@ public class FrmVerifyKeys : Form
 		}
 		catch
 		{
-			MessageBox.Show("ساختار کلید خصوصی معتبر نمی باشد.", "ساختار کلید...", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button4, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+			MessageBox.Show("ساختار کلید خصوصی معتبر نمی باشد.", "ساختار کلید...", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 			return;
 		}
 		// The moduli are compared as base64 strings, which compares the bytes by value rather than
 		// the array references.
 		if (Convert.ToBase64String(rSACng.ExportParameters(includePrivateParameters: false).Modulus) == Convert.ToBase64String(rSACryptoServiceProvider.ExportParameters(includePrivateParameters: false).Modulus))
 		{
-			MessageBox.Show("کلید خصوصی و عمومی انتخاب شده با هم مطابقت دارند.", "نتیجه بررسی کلیدها", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button4, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+			MessageBox.Show("کلید خصوصی و عمومی انتخاب شده با هم مطابقت دارند.", "نتیجه بررسی کلیدها", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 		}
 		else
 		{
-			MessageBox.Show("کلید خصوصی و عمومی انتخاب شده با هم مطابقت ندارد.", "نتیجه بررسی کلیدها", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button4, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+			MessageBox.Show("کلید خصوصی و عمومی انتخاب شده با هم مطابقت ندارد.", "نتیجه بررسی کلیدها", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 		}
 	}
 	protected override void Dispose(bool disposing)
