@@ -368,8 +368,7 @@ namespace GaldaFen
             if (e.KeyCode == Keys.M && (ModifierKeys & Keys.Control) == Keys.Control
                 && (ModifierKeys & Keys.Shift) == Keys.Shift && (ModifierKeys & Keys.Alt) == Keys.Alt)
             {
-                ShowManualCancellationTab = !ShowManualCancellationTab;
-                if (ShowManualCancellationTab)
+                if (!tabControlAllInvoices.TabPages.Contains(tabManualFunctions))
                 {
                     var count = tabControlAllInvoices.TabPages.Count;
                     // Added as the last tab. The FPId list is reloaded each time the tab is shown.

@@ -14,6 +14,41 @@ namespace GaldaFen
 {
     public partial class FrmGaldaFen : Form
     {
+        private DBInt dbInt;
+        private DataTable messageDataTable;
+        private List<TaxPayerHeader> headers, MC_headers;
+        private List<TaxPayerBody> bodys;
+        private bool InquiryRequest, MC_InquiryRequest, ValidData, EditableIrTaxId, EditableIns, ShowManualCancellationTab, showSentInvoice = true;
+        private int sleepTimeBeforeInquery = 5000;
+        private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer(), GetTokenTtimer;
+        private DateTime startTime;
+
+        public FrmGaldaFen()
+        {
+            InitializeComponent();
+            dbInt = new DBInt();
+            messageDataTable = new DataTable();
+            messageDataTable.Columns.Add("code", typeof(string));
+            messageDataTable.Columns.Add("message", typeof(string));
+            messageDataTable.Columns.Add("msg", typeof(string));
+            messageDataTable.Columns.Add("Type", typeof(int));
+            messageDataTable.Columns.Add("SPFId", typeof(int));
+            messageDataTable.Columns.Add("FPId", typeof(int));
+        }
+
+        private void ChangeStatus_FrmGaldaFen_Resize()
+        {
+            // The two groups of the manual-functions tab share its width side by side.
+            int width = (tabManualFunctions.Width - 30) / 2;
+            groupBoxManualTaxId.SetBounds(10, 10, width, groupBoxManualTaxId.Height);
+            groupBoxChangeIns.SetBounds(width + 20, 10, width, groupBoxChangeIns.Height);
+        }
+
+        private void ChangeStatus_PrepareHeaderGrid()
+        {
+            setFactorFPIdComboListItem();
+        }
+
         private void dataGridViewHeaders_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
             // Clicks on the column header (RowIndex -1) are ignored, and so is every click while
