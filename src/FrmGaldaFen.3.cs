@@ -231,10 +231,9 @@ namespace GaldaFen
             }
             if (selectedRowCount > 0)
             {
-                // Setting DataSource to an empty value and then back forces the grid to rebind, so
-                // the changed headers show up.
-                CdataGridViewHeaders.DataSource = "";
-                CdataGridViewHeaders.DataSource = MC_headers;
+                // Repainting reads the changed headers again, so they show up. (Swapping the data
+                // source here makes the grid format its rows while their columns are gone.)
+                CdataGridViewHeaders.Refresh();
                 MC_PrepareHeaderGrid();
             }
             progressBarMain.Style = ProgressBarStyle.Continuous;
@@ -352,8 +351,7 @@ namespace GaldaFen
             }
             if (selectedRowCount > 0)
             {
-                CdataGridViewHeaders.DataSource = "";
-                CdataGridViewHeaders.DataSource = MC_headers;
+                CdataGridViewHeaders.Refresh();
                 MC_PrepareHeaderGrid();
             }
             progressBarMain.Style = ProgressBarStyle.Continuous;
@@ -374,6 +372,10 @@ namespace GaldaFen
                     // Added as the last tab. The FPId list is reloaded each time the tab is shown.
                     tabControlAllInvoices.TabPages.Insert(count, tabManualFunctions);
                     setFactorFPIdComboListItem();
+                    // Lists filled while the tab was detached can show empty, so they are filled again.
+                    setFactorTypeComboListItem();
+                    setInsComboListItem(cmbIns);
+                    setInsChangeInsComboListItem(cmbInsChangeIns);
                 }
                 else
                 {

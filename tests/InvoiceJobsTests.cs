@@ -55,6 +55,15 @@ public class InvoiceJobsTests : IDisposable
         Forms.WaitUntil(() => Forms.Field<Button>(form, "btnFile").Enabled);
     });
 
+    // Runs one tick of the automatic inquiry to its end, when it writes the count label.
+    private void AutomaticInquiry()
+    {
+        var label = Forms.Field<ToolStripStatusLabel>(form, "tsslblAllPendingsAndNotFoundCount");
+        label.Text = "";
+        Forms.Call(form, "AutomaticInquiry", null, EventArgs.Empty);
+        Forms.WaitUntil(() => label.Text != "");
+    }
+
     private void SendPending(int row)
     {
         typeof(FrmGaldaFen).GetField("sleepTimeBeforeInquery", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(form, 0);
@@ -143,8 +152,8 @@ public class InvoiceJobsTests : IDisposable
         SendPending(3);
         Assert.True(Forms.Field<System.Windows.Forms.Timer>(form, "timer").Enabled);
         Thread.Sleep(2500);
-        Forms.Call(form, "AutomaticInquiry", null, EventArgs.Empty);
-        Forms.WaitUntil(() => Record(4) == "SUCCESS");
+        AutomaticInquiry();
+        Assert.Equal("SUCCESS", Record(4));
     }
 
     [Fact]
@@ -201,9 +210,8 @@ public class InvoiceJobsTests : IDisposable
             db.InsertTaxPayersRepOps(6, "A1B2C3000000000000FF10", "NOT_FOUND", "", now - 3600, "unknown-new", "", 2, 1);
             db.InsertTaxPayersRepOps(7, "A1B2C3000000000000FF20", "NOT_FOUND", "", now - 3 * 86400, "unknown-old", "", 2, 1);
             db.RunQuery("UPDATE __TaxPayersRepOps__ SET CreatDate = '2000-01-01 00:00:00' WHERE SPId = 4 AND id > 4");
-            Forms.Call(form, "AutomaticInquiry", null, EventArgs.Empty);
-            Forms.WaitUntil(() => Record(7) == "FAILED");
-            Assert.Equal(new[] { "FAILED", "NOT_FOUND" }, new[] { Record(4), Record(6) });
+            AutomaticInquiry();
+            Assert.Equal(new[] { "FAILED", "NOT_FOUND", "FAILED" }, new[] { Record(4), Record(6), Record(7) });
         }
         finally
         {
@@ -216,8 +224,8 @@ public class InvoiceJobsTests : IDisposable
         Run("btnSend_Click");
         Thread.Sleep(2500);
         db.RunQuery("UPDATE __TaxPayersRepOps__ SET Status = 'PENDING', FPId = 2000, Ins = 3 WHERE SPId = 4 AND id > 4");
-        Forms.Call(form, "AutomaticInquiry", null, EventArgs.Empty);
-        Forms.WaitUntil(() => db.getTaxPayersRepOps(4, 2000, 3)[3] == "CANCEL");
+        AutomaticInquiry();
+        Assert.Equal("CANCEL", db.getTaxPayersRepOps(4, 2000, 3)[3]);
     }
 
     // Valid with no later record after the tax id's, else only strictly between the dates of the

@@ -153,7 +153,7 @@ public class ToolJobsTests
     }
 
     [Fact]
-    public void ManualCancellation_PasswordThenCancelAndInquireAnInvoiceWithTwoTaxIds()
+    public void ManualCancellation_PasswordThenCancelAnInvoiceWithTwoTaxIds()
     {
         var form = NewMain();
         var tabs = C<TabControl>(form, "tabControlAllInvoices");
@@ -173,27 +173,25 @@ public class ToolJobsTests
 
         Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "938452", () => Press(form, Keys.C));
         Assert.Equal(1, tabs.TabPages.IndexOf(C<TabPage>(form, "tabPageManualCancellation")));
+        tabs.SelectedIndex = 1;
+        Application.DoEvents();
         var mc = C<DataGridView>(form, "CdataGridViewHeaders");
         var row = Row(mc, 104);
         mc.CurrentCell = row.Cells["FactorNo"];
         Forms.Call(form, "CdataGridViewHeaders_CellContentClick", null, new DataGridViewCellEventArgs(0, row.Index));
         C<GroupBox>(form, "groupBoxIrTaxIdList").Controls.OfType<RadioButton>().Single(b => b.Text == sent).PerformClick();
         C<PersianDatePicker.DatePicker>(form, "pdpManualCancel").GeorgianDate = DateTime.Today;
+        form.GetType().GetField("sleepTimeBeforeInquery", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, 0);
         Dialogs.Capture(() => Forms.Call(form, "btnManualCancel_Click", null, EventArgs.Empty));
-        Forms.WaitUntil(() => C<Button>(form, "btnManualCancel").Enabled);
+        Forms.WaitUntil(() => C<Button>(form, "btnManualCancel").Enabled, 30);
         Assert.Equal("CANCEL", Scalar($"SELECT Status FROM __TaxPayersRepOps__ WHERE TaxId = '{sent}'"));
-        var status = Scalar("SELECT Status FROM __TaxPayersRepOps__ WHERE SDesc = 'ابطال دستی'").ToString();
-        Assert.Contains(status, new[] { "PENDING", "SUCCESS" });
+        Assert.Equal("PENDING", Scalar("SELECT Status FROM __TaxPayersRepOps__ WHERE SDesc = 'ابطال دستی'"));
 
-        if (status == "PENDING")
-        {
-            Thread.Sleep(2500);
-            mc.CurrentCell = row.Cells["FactorNo"];
-            Forms.Call(form, "CdataGridViewHeaders_CellContentClick", null, new DataGridViewCellEventArgs(0, row.Index));
-            Dialogs.Capture(() => Forms.Call(form, "btnMCInquiry_Click", null, EventArgs.Empty));
-            Forms.WaitUntil(() => !C<ProgressBar>(form, "progressBarMain").Visible);
-            Assert.Equal("SUCCESS", Scalar("SELECT Status FROM __TaxPayersRepOps__ WHERE SDesc LIKE 'ابطال دستی%'"));
-        }
+        // The pending cancellation, still checked, is inquired once the tax system has settled it.
+        Thread.Sleep(2500);
+        Forms.Call(form, "btnMCInquiry_Click", null, EventArgs.Empty);
+        Forms.WaitUntil(() => !C<ProgressBar>(form, "progressBarMain").Visible, 30);
+        Assert.Equal("SUCCESS", Scalar("SELECT Status FROM __TaxPayersRepOps__ WHERE SDesc = 'ابطال دستی'"));
         form.Close();
     }
 
@@ -202,6 +200,8 @@ public class ToolJobsTests
         var form = NewMain();
         Press(form, Keys.M);
         C<TabControl>(form, "tabControlAllInvoices").SelectedTab = C<TabPage>(form, "tabManualFunctions");
+        Application.DoEvents();
+        Assert.Equal(2, Convert.ToInt32(C<ComboBox>(form, "cmbFpid").SelectedValue));
         C<PersianDatePicker.DatePicker>(form, "pdpFactorDate").GeorgianDate = DateTime.Today.AddDays(-3);
         C<TextBox>(form, "txtTaxId").Text = taxId;
         C<TextBox>(form, "txtFactorNo").Text = factorNo;
