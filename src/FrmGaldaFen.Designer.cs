@@ -177,6 +177,7 @@ namespace GaldaFen
             | System.Windows.Forms.AnchorStyles.Right)));
             dataGridViewHeaders.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             colCheckBox});
+            dataGridViewHeaders.AllowUserToAddRows = false;
             dataGridViewHeaders.Location = new System.Drawing.Point(3, 28);
             dataGridViewHeaders.Name = "dataGridViewHeaders";
             dataGridViewHeaders.Size = new System.Drawing.Size(1186, 250);
@@ -220,6 +221,7 @@ namespace GaldaFen
             | System.Windows.Forms.AnchorStyles.Right)));
             CdataGridViewHeaders.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
             colMCCheckBox});
+            CdataGridViewHeaders.AllowUserToAddRows = false;
             CdataGridViewHeaders.Location = new System.Drawing.Point(3, 28);
             CdataGridViewHeaders.Name = "CdataGridViewHeaders";
             CdataGridViewHeaders.Size = new System.Drawing.Size(1186, 195);

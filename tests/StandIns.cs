@@ -92,6 +92,19 @@ public static class Dialogs
         }
         return texts;
     }
+
+    /// <summary>Runs act as Dialogs.Capture does, filling each dialog of type T once when it opens.</summary>
+    public static List<string> Fill<T>(Action<T> fill, Action act, DialogResult answer = DialogResult.OK) where T : Form
+    {
+        var filled = new HashSet<T>();
+        EventHandler idle = (s, e) =>
+        {
+            foreach (var form in Application.OpenForms.OfType<T>().Where(filled.Add).ToList()) fill(form);
+        };
+        Application.Idle += idle;
+        try { return Capture(act, answer); }
+        finally { Application.Idle -= idle; }
+    }
 }
 
 public static class Forms

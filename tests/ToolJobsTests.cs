@@ -38,19 +38,6 @@ public class ToolJobsTests
         return new SqlCommand(sql, connection).ExecuteScalar();
     }
 
-    /// <summary>Runs act as Dialogs.Capture does, filling each dialog of type T once when it opens.</summary>
-    private static List<string> Fill<T>(Action<T> fill, Action act, DialogResult answer = DialogResult.OK) where T : Form
-    {
-        var filled = new HashSet<T>();
-        EventHandler idle = (s, e) =>
-        {
-            foreach (var form in Application.OpenForms.OfType<T>().Where(filled.Add).ToList()) fill(form);
-        };
-        Application.Idle += idle;
-        try { return Dialogs.Capture(act, answer); }
-        finally { Application.Idle -= idle; }
-    }
-
     /// <summary>Presses Ctrl+Shift+Alt+key on the form: Mono reads ModifierKeys from its X11 key table.</summary>
     private static void Press(Form form, Keys key)
     {
@@ -68,13 +55,13 @@ public class ToolJobsTests
     {
         var form = NewMain();
         var grid = C<DataGridView>(form, "dataGridViewHeaders");
-        var texts = Fill<FrmSearch>(f => f.txtSearch.Text = "107", () => Forms.Call(form, "toolStripButtonSearch_Click", null, EventArgs.Empty));
+        var texts = Dialogs.Fill<FrmSearch>(f => f.txtSearch.Text = "107", () => Forms.Call(form, "toolStripButtonSearch_Click", null, EventArgs.Empty));
         Assert.DoesNotContain(texts, t => t.Contains("نیست"));
         Assert.Equal("107", grid.CurrentRow.Cells["FactorNo"].Value.ToString());
         Assert.True(grid.CurrentRow.Selected);
         Assert.Equal(2, C<DataGridView>(form, "dataGridViewBodys").Rows.Count);
 
-        texts = Fill<FrmSearch>(f => f.txtSearch.Text = "999", () => Forms.Call(form, "toolStripButtonSearch_Click", null, EventArgs.Empty));
+        texts = Dialogs.Fill<FrmSearch>(f => f.txtSearch.Text = "999", () => Forms.Call(form, "toolStripButtonSearch_Click", null, EventArgs.Empty));
         Assert.Contains(texts, t => t.Contains("999") && t.Contains("نیست"));
         form.Close();
     }
@@ -157,7 +144,7 @@ public class ToolJobsTests
     {
         var form = NewMain();
         var tabs = C<TabControl>(form, "tabControlAllInvoices");
-        var texts = Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "123", () => Press(form, Keys.C));
+        var texts = Dialogs.Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "123", () => Press(form, Keys.C));
         Assert.Contains("رمز عبور صحیح نمی باشد.", texts);
         Assert.DoesNotContain(C<TabPage>(form, "tabPageManualCancellation"), tabs.TabPages.Cast<TabPage>());
 
@@ -171,7 +158,7 @@ public class ToolJobsTests
         Thread.Sleep(2500);
         Dialogs.Capture(() => Forms.Call(form, "LoadInvoices", InvoiceFile));
 
-        Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "938452", () => Press(form, Keys.C));
+        Dialogs.Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "938452", () => Press(form, Keys.C));
         Assert.Equal(1, tabs.TabPages.IndexOf(C<TabPage>(form, "tabPageManualCancellation")));
         tabs.SelectedIndex = 1;
         Application.DoEvents();
