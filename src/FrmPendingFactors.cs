@@ -14,6 +14,8 @@ public class FrmPendingFactors : Form
 
 	private DBInt dBInt = new DBInt("");
 
+	private SPPC.CPConvertor.CodepageConvertor codepageConvertor = new SPPC.CPConvertor.CodepageConvertor();
+
 	public FrmPendingFactors()
 	{
 		InitializeComponent();
@@ -35,7 +37,13 @@ public class FrmPendingFactors : Form
 			return;
 		}
 		DataGridViewRow row = dgvPendingFactors.Rows[e.RowIndex];
-		dgvPendingFactorDetails.DataSource = dBInt.GetPendingFactorsDetailsInfo(Convert.ToInt32(row.Cells[3].Value), Convert.ToInt32(row.Cells[4].Value));
+		DataTable details = dBInt.GetPendingFactorsDetailsInfo(Convert.ToInt32(row.Cells[3].Value), Convert.ToInt32(row.Cells[4].Value));
+		// The merchandise name is stored in the accounting program's code page.
+		foreach (DataRow detail in details.Rows)
+		{
+			detail[0] = codepageConvertor.fromTadbir(detail[0].ToString());
+		}
+		dgvPendingFactorDetails.DataSource = details;
 	}
 
 	private void btnSetFailed_Click(object sender, EventArgs e)
@@ -45,10 +53,6 @@ public class FrmPendingFactors : Form
 			return;
 		}
 		DataGridViewRow row = dgvPendingFactors.CurrentRow;
-		if (MessageBox.Show("وضعیت فاکتور شماره " + row.Cells[1].Value + " خطا ثبت شود؟", "فاکتورهای در صف", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) != DialogResult.Yes)
-		{
-			return;
-		}
 		if (!dBInt.UpdatePendingFactorsStatus(row.Cells[0].Value.ToString(), row.Cells[3].Value.ToString(), "Set failed by hand"))
 		{
 			MessageBox.Show("وضعیت فاکتور تغییر نکرد.", "فاکتورهای در صف", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);

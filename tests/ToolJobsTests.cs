@@ -265,9 +265,9 @@ public class ToolJobsTests
         var row = list.Rows.Cast<DataGridViewRow>().First(r => r.Cells[1].Value.ToString() == "101");
         Forms.Call(form, "dgvPendingFactors_CellClick", null, new DataGridViewCellEventArgs(0, row.Index));
         Assert.Equal(1, form.dgvPendingFactorDetails.Rows.Count);
+        Assert.Matches("^[\u0600-\u06FF ]+$", form.dgvPendingFactorDetails.Rows[0].Cells[0].Value.ToString());
         list.CurrentCell = row.Cells[1];
-        var texts = Dialogs.Capture(() => Forms.Call(form, "btnSetFailed_Click", null, EventArgs.Empty), DialogResult.Yes);
-        Assert.Single(texts);
+        Assert.Empty(Dialogs.Capture(() => Forms.Call(form, "btnSetFailed_Click", null, EventArgs.Empty)));
         Assert.Equal(before - 1, list.Rows.Count);
         Assert.Equal("Failed", Scalar("SELECT Status FROM __TaxPayersRepOps__ WHERE SPId = 1"));
         form.Close();
