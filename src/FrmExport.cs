@@ -124,6 +124,7 @@ public class FrmExport : Form
 		btnExport.Text = "خروجی اکسل";
 		btnExport.UseVisualStyleBackColor = true;
 		btnExport.Click += new System.EventHandler(btnExport_Click);
+		base.Font = new System.Drawing.Font("Segoe UI", 9f);
 		base.AutoScaleDimensions = new System.Drawing.SizeF(7f, 15f);
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		base.ClientSize = new System.Drawing.Size(355, 107);

@@ -105,6 +105,7 @@ public class FrmPendingFactors : Form
 		btnSetFailed.Text = "ثبت وضعیت خطا";
 		btnSetFailed.UseVisualStyleBackColor = true;
 		btnSetFailed.Click += new System.EventHandler(btnSetFailed_Click);
+		base.Font = new System.Drawing.Font("Segoe UI", 9f);
 		base.AutoScaleDimensions = new System.Drawing.SizeF(7f, 15f);
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		base.ClientSize = new System.Drawing.Size(800, 410);

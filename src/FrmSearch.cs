@@ -71,6 +71,8 @@ public class FrmSearch : Form
 		txtSearch.Size = new System.Drawing.Size(225, 23);
 		txtSearch.TabIndex = 1;
 		txtSearch.KeyDown += new System.Windows.Forms.KeyEventHandler(txtSearch_KeyDown_1);
+		// The layout is made for Segoe UI 9, the default font of newer Windows Forms.
+		base.Font = new System.Drawing.Font("Segoe UI", 9f);
 		base.AutoScaleDimensions = new System.Drawing.SizeF(7f, 15f);
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		base.ClientSize = new System.Drawing.Size(325, 74);

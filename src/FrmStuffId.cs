@@ -202,6 +202,8 @@ public class FrmStuffId : Form
 		dgvStuffDetails.Size = new System.Drawing.Size(868, 239);
 		dgvStuffDetails.TabIndex = 103;
 		dgvStuffDetails.CellFormatting += new System.Windows.Forms.DataGridViewCellFormattingEventHandler(dgvStuffDetails_CellFormatting);
+		// The layout is made for Segoe UI 9, the default font of newer Windows Forms.
+		base.Font = new System.Drawing.Font("Segoe UI", 9f);
 		base.AutoScaleDimensions = new System.Drawing.SizeF(7f, 15f);
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		base.ClientSize = new System.Drawing.Size(892, 317);
