@@ -36,7 +36,13 @@ public partial class FrmGaldaFen : Form
     {
         EditableIrTaxId = !EditableIrTaxId;
         toolStripButtonEditIrTaxId.Checked = EditableIrTaxId;
-        // Repainting runs CellFormatting, which sets the cells' editability.
+        // Mono keeps every cell of a read-only column read-only, so the column opens here with its
+        // cells locked; repainting runs CellFormatting, which opens the cells that may change.
+        dataGridViewHeaders.Columns["irtaxid"].ReadOnly = !EditableIrTaxId;
+        foreach (DataGridViewRow row in dataGridViewHeaders.Rows)
+        {
+            row.Cells["irtaxid"].ReadOnly = true;
+        }
         dataGridViewHeaders.Refresh();
     }
 
@@ -44,6 +50,7 @@ public partial class FrmGaldaFen : Form
     {
         EditableIns = !EditableIns;
         toolStripButtonEditIns.Checked = EditableIns;
+        dataGridViewHeaders.Columns["ins"].ReadOnly = !EditableIns;
         dataGridViewHeaders.Refresh();
     }
 
