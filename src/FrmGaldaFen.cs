@@ -26,6 +26,9 @@ namespace GaldaFen
         public FrmGaldaFen()
         {
             InitializeComponent();
+            // Mono binds a grid again when its handle is made, which would happen to this one only
+            // when its tab is first shown, after the invoices are bound to it; it is made here.
+            _ = CdataGridViewHeaders.Handle;
             dbInt = new DBInt();
             messageDataTable = new DataTable();
             messageDataTable.Columns.Add("code", typeof(string));

@@ -156,10 +156,10 @@ public class ToolJobsTests
         var sent = Scalar("SELECT TaxId FROM __TaxPayersRepOps__ WHERE SPId = 4 AND Status <> 'FAILED'").ToString();
         new DBInt().InsertTaxPayersRepOps(4, TaxId(9004), "SUCCESS", "Manual insertion", 0, "", "", 2, 1);
         Thread.Sleep(2500);
-        Dialogs.Capture(() => Forms.Call(form, "LoadInvoices", InvoiceFile));
-
+        // The tab is shown before the invoices are read again, as a user may do.
         Dialogs.Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "938452", () => Press(form, Keys.C));
         Assert.Equal(1, tabs.TabPages.IndexOf(C<TabPage>(form, "tabPageManualCancellation")));
+        Dialogs.Capture(() => Forms.Call(form, "LoadInvoices", InvoiceFile));
         tabs.SelectedIndex = 1;
         Application.DoEvents();
         var mc = C<DataGridView>(form, "CdataGridViewHeaders");
