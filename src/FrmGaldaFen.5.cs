@@ -151,6 +151,10 @@ namespace GaldaFen
                 int FPId = Convert.ToInt32(row.Cells["FPId"].Value);
                 TaxPayerInvoice taxPayerInvoice = RunTimeData.taxPayerData.First(t => t.header.SPFId == SPFId && t.header.FPId == FPId);
                 TaxPayerHeader header = taxPayerInvoice.header;
+                // The subject and the reference tax id go out as they were edited in the "Header" row.
+                DataRow headerRow = RunTimeData.TaxPayerInvoice.Tables["Header"].Select($"SPFId={SPFId} AND FPId={FPId}").First();
+                header.ins = Convert.ToInt32(headerRow["ins"]);
+                header.irtaxid = headerRow["irtaxid"].ToString();
 
                 if (dbInt.IsSentSuccessfullyOrPending(SPFId, FPId))
                 {

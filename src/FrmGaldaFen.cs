@@ -28,7 +28,10 @@ namespace GaldaFen
             InitializeComponent();
             // Mono binds a grid again when its handle is made, which would happen to this one only
             // when its tab is first shown, after the invoices are bound to it; it is made here.
+            // Its tab is detached until shown, so the grid gets a binding context of its own to
+            // bind the invoices read before the tab is shown.
             _ = CdataGridViewHeaders.Handle;
+            CdataGridViewHeaders.BindingContext = new BindingContext();
             dbInt = new DBInt();
             messageDataTable = new DataTable();
             messageDataTable.Columns.Add("code", typeof(string));

@@ -109,33 +109,42 @@ public class ToolJobsTests
     }
 
     [Fact]
-    public void EditIrTaxIdAndSubject_AskNoteTheDatabaseAndMakeTheRowReadyToSendAgain()
+    public void EditIrTaxIdAndSubject_AskNoteTheDatabaseAndSendTheEditedValues()
     {
-        // 108 was sent before as a return (subject 4) and failed.
-        new DBInt().InsertTaxPayersRepOps(8, TaxId(9008), "FAILED", "ارسال صورتحساب", 0, "", "", 2, 4);
+        // 104 was sent before as a return (subject 4) and failed; its later sends by other tests go first.
+        new DBInt().RunQuery("DELETE FROM __TaxPayersRepOps__ WHERE SPId = 4 AND id > 4");
+        string irtaxid = TaxId(9104);
+        new DBInt().InsertTaxPayersRepOps(4, irtaxid, "FAILED", "ارسال صورتحساب", 0, "", "", 2, 4);
         var form = NewMain();
         var grid = C<DataGridView>(form, "dataGridViewHeaders");
         var header = RunTimeData.TaxPayerInvoice.Tables["Header"];
-        var row = Row(grid, 108);
+        var row = Row(grid, 104);
         Forms.Call(form, "toolStripButtonEditIns_Click", null, EventArgs.Empty);
         Assert.True(C<ToolStripButton>(form, "toolStripButtonEditIns").Checked);
         Assert.False(row.Cells["ins"].ReadOnly);
         var texts = Dialogs.Capture(() => row.Cells["ins"].Value = "4", DialogResult.Yes);
         Assert.Contains(texts, t => t.Contains("موضوع صورت حساب جدید"));
-        Assert.Equal("4", header.Select("FactorNo = 108")[0]["ins"].ToString());
+        Assert.Equal("4", header.Select("FactorNo = 104")[0]["ins"].ToString());
         Forms.Call(form, "toolStripButtonEditIns_Click", null, EventArgs.Empty);
 
         Forms.Call(form, "toolStripButtonEditIrTaxId_Click", null, EventArgs.Empty);
         grid.Refresh();
         Assert.False(row.Cells["irtaxid"].ReadOnly);
-        string irtaxid = Scalar("SELECT TaxId FROM __TaxPayersRepOps__ WHERE SPId = 2").ToString();
         texts = Dialogs.Capture(() => row.Cells["irtaxid"].Value = irtaxid, DialogResult.Yes);
         Assert.Contains(texts, t => t.Contains("ارسال مجدد"));
-        var changed = header.Select("FactorNo = 108")[0];
+        var changed = header.Select("FactorNo = 104")[0];
         Assert.Equal(irtaxid, changed["irtaxid"]);
         Assert.Equal("", changed["ReqStatus"]);
         Assert.Equal("", changed["taxid"]);
-        Assert.Equal(2000, Convert.ToInt32(Scalar("SELECT FPId FROM __TaxPayersRepOps__ WHERE SPId = 8 AND SDesc LIKE '%Changed for resend%'")));
+        Assert.Equal(2000, Convert.ToInt32(Scalar("SELECT FPId FROM __TaxPayersRepOps__ WHERE SPId = 4 AND SDesc LIKE '%Changed for resend%'")));
+
+        // The send carries the edited subject and irtaxid to the tax system and to the new record.
+        row.Cells["CheckBox"].Value = true;
+        Dialogs.Capture(() => Forms.Call(form, "btnSend_Click", null, EventArgs.Empty));
+        Forms.WaitUntil(() => C<Button>(form, "btnFile").Enabled);
+        Assert.Equal(4, Convert.ToInt32(Scalar($"SELECT Ins FROM __TaxPayersRepOps__ WHERE SPId = 4 AND FPId = 2 AND IrTaxId = '{irtaxid}'")));
+        var received = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("TAXCOLLECT_STATE")))["Invoices"].Last["Invoice"]["Header"];
+        Assert.Equal((4, irtaxid), ((int)received["Ins"], (string)received["Irtaxid"]));
         form.Close();
     }
 
@@ -156,10 +165,10 @@ public class ToolJobsTests
         var sent = Scalar("SELECT TaxId FROM __TaxPayersRepOps__ WHERE SPId = 4 AND Status <> 'FAILED'").ToString();
         new DBInt().InsertTaxPayersRepOps(4, TaxId(9004), "SUCCESS", "Manual insertion", 0, "", "", 2, 1);
         Thread.Sleep(2500);
-        // The tab is shown before the invoices are read again, as a user may do.
+        // The invoices are read again before the tab is shown, as a user does.
+        Dialogs.Capture(() => Forms.Call(form, "LoadInvoices", InvoiceFile));
         Dialogs.Fill<FrmGetPassword>(f => f.txtMCPassword.Text = "938452", () => Press(form, Keys.C));
         Assert.Equal(1, tabs.TabPages.IndexOf(C<TabPage>(form, "tabPageManualCancellation")));
-        Dialogs.Capture(() => Forms.Call(form, "LoadInvoices", InvoiceFile));
         tabs.SelectedIndex = 1;
         Application.DoEvents();
         var mc = C<DataGridView>(form, "CdataGridViewHeaders");
