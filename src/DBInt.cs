@@ -976,9 +976,15 @@ END";
             bool result = false;
             var command = new SqlCommand(query, connection);
             connection.Open();
-            
+            try
+            {
                 command.ExecuteNonQuery();
-            connection.Close();
+            }
+            finally
+            {
+                // A failed statement still closes the connection for the next one.
+                connection.Close();
+            }
             // Always returns false; a failed statement only shows up as an exception.
             return result;
         }

@@ -51,7 +51,8 @@ public partial class FrmGaldaFen : Form
                                    {
                                        foreach (var invoice in result)
                                        {
-                                           this.lblLog.Text += invoice;
+                                           // The label belongs to the UI thread.
+                                           this.Invoke(new Action(() => this.lblLog.Text += invoice));
 
                                            if (invoice != null)
                                            {
@@ -68,11 +69,16 @@ public partial class FrmGaldaFen : Form
                                                    invoice.ReferenceNumber
                                                        .ToString();
 
-                                               // Indexing [0] needs a fetched row whose UId equals
-                                               // keyUid. When no row matches, the lookup throws and
-                                               // the rest of this batch is not processed.
+                                               // A result whose key matches no fetched row (its
+                                               // Uid is null) has nothing to update, so it is
+                                               // skipped and the rest of the batch goes on.
+                                               var fetchedRows = AllIPendingAndNotFoundInvoices.Select($"UId = '{keyUid}'");
+                                               if (fetchedRows.Length == 0)
+                                               {
+                                                   continue;
+                                               }
                                                var createDate = DateTime
-                                                   .Parse(AllIPendingAndNotFoundInvoices.Select($"UId = '{keyUid}'")[0]["CreatDate"]
+                                                   .Parse(fetchedRows[0]["CreatDate"]
                                                        .ToString());
 
                                                // Age in hours measured from UtcNow, so CreatDate is
@@ -89,16 +95,15 @@ public partial class FrmGaldaFen : Form
                                                    case "SUCCESS":
                                                        // A successful invoice is recorded as CANCEL instead
                                                        // of SUCCESS when a fetched row with this UId has
-                                                       // FPId 2000 and Ins 3. Convert.ToInt16 throws if
-                                                       // either value is not numeric or is outside the
-                                                       // short range.
+                                                       // FPId 2000 and Ins 3. Convert.ToInt32 throws if
+                                                       // either value is not numeric.
                                                        foreach (System.Data.DataRow row in AllIPendingAndNotFoundInvoices.Rows)
                                                        {
                                                            if ((string)row["UId"] ==
                                                                keyUid &&
-                                                               Convert.ToInt16(row["FPId"]) ==
+                                                               Convert.ToInt32(row["FPId"]) ==
                                                                2000 &&
-                                                               Convert.ToInt16(row["Ins"]) == 3)
+                                                               Convert.ToInt32(row["Ins"]) == 3)
                                                            {
                                                                key = "CANCEL";
                                                            }
@@ -256,7 +261,8 @@ public partial class FrmGaldaFen : Form
                                    {
                                        foreach (var invoice in result)
                                        {
-                                           this.lblLog.Text += invoice;
+                                           // The label belongs to the UI thread.
+                                           this.Invoke(new Action(() => this.lblLog.Text += invoice));
 
                                            if (invoice != null)
                                            {
@@ -270,8 +276,13 @@ public partial class FrmGaldaFen : Form
                                                    invoice.ReferenceNumber
                                                        .ToString();
 
+                                               var fetchedRows = AllIPendingAndNotFoundInvoices.Select($"UId = '{keyUid}'");
+                                               if (fetchedRows.Length == 0)
+                                               {
+                                                   continue;
+                                               }
                                                var createDate = DateTime
-                                                   .Parse(AllIPendingAndNotFoundInvoices.Select($"UId = '{keyUid}'")[0]["CreatDate"]
+                                                   .Parse(fetchedRows[0]["CreatDate"]
                                                        .ToString());
 
                                                var time = (DateTime.UtcNow -
@@ -286,9 +297,9 @@ public partial class FrmGaldaFen : Form
                                                        {
                                                            if ((string)row["UId"] ==
                                                                keyUid &&
-                                                               Convert.ToInt16(row["FPId"]) ==
+                                                               Convert.ToInt32(row["FPId"]) ==
                                                                2000 &&
-                                                               Convert.ToInt16(row["Ins"]) == 3)
+                                                               Convert.ToInt32(row["Ins"]) == 3)
                                                            {
                                                                key = "CANCEL";
                                                            }
@@ -406,7 +417,8 @@ public partial class FrmGaldaFen : Form
         var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
         var date = new TimeSpan(0, 2, 0);
 
-        var time = RunTimeData.TokenExpiresIn - DateTime.Now - date;
+        // TokenExpiresIn is a UTC time, so it is measured from UtcNow.
+        var time = RunTimeData.TokenExpiresIn - DateTime.UtcNow - date;
 
         // Timer.Interval must be at least 1. When expiry is less than two minutes away or already
         // past, the timer is created but never started, so no renewal is scheduled.
@@ -438,7 +450,7 @@ public partial class FrmGaldaFen : Form
             .AddMilliseconds(getTokenResponseDto
                                 .ExpiresIn);
         var date = new TimeSpan(0, 2, 0);
-        var astimateTime = RunTimeData.TokenExpiresIn - DateTime.Now - date;
+        var astimateTime = RunTimeData.TokenExpiresIn - DateTime.UtcNow - date;
         // Re-arms the timer for two minutes before the new expiry. If that is less than a
         // millisecond away, the Interval setter throws.
         this.GetTokenTtimer.Interval = (int)astimateTime.TotalMilliseconds;

@@ -160,7 +160,7 @@ namespace GaldaFen
                         {
                             foreach (InquiryResultModel inquiryResultModel in inquiryResultModels)
                             {
-                                lblLog.Text += "\n inquiryResultModels in btnManualCancel_Click : \n " + inquiryResultModels.ToString();
+                                Invoke(new Action(() => lblLog.Text += "\n inquiryResultModels in btnManualCancel_Click : \n " + inquiryResultModels.ToString()));
 
                                 if (inquiryResultModel != null)
                                 {
@@ -201,19 +201,22 @@ namespace GaldaFen
                                 }
                             }
                         }
-                        // This check reads the status cell of the grid row, not the inquiry result
-                        // just received.
+                        // This check reads the status cell of the grid row, which shows the header
+                        // that the inquiry result has just been written to.
                         if (row.Cells["ReqStatus"].Value.ToString() != "FAILED")
                         {
+                            // With no inquiry answer the sent cancellation is recorded as PENDING,
+                            // for the automatic inquiry to settle.
+                            string status = inquiryResultModels?.FirstOrDefault()?.Status ?? "PENDING";
                             // Records the cancellation itself first, then marks the cancelled
                             // invoice, found by its irtaxid, as CANCEL.
                             dbInt.InsertTaxPayersRepOps(
                                 CurrentedHeader.SPFId,
                                 CurrentedHeader.Taxid,
-                                inquiryResultModels[0].Status, "ابطال دستی", httpResponse.Body.Timestamp ,packetResponse.Uid, packetResponse.ReferenceNumber, 2000, CurrentedHeader.ins,"");
+                                status, "ابطال دستی", httpResponse.Body.Timestamp ,packetResponse.Uid, packetResponse.ReferenceNumber, 2000, CurrentedHeader.ins,"");
                             dbInt.UpdateTaxPayersRepOpsByTaxId(invoiceHeaderDto.Irtaxid
                             , "CANCEL", Uid, packetResponse.ReferenceNumber,
-                            "IrTaxId : " + CurrentedHeader.Taxid + " - ( status : " + inquiryResultModels[0].Status + " )");
+                            "IrTaxId : " + CurrentedHeader.Taxid + " - ( status : " + status + " )");
                         }
 
                     });
@@ -298,7 +301,7 @@ namespace GaldaFen
                         {
                             foreach (InquiryResultModel inquiryResultModel in inquiryResultModels)
                             {
-                                if (inquiryResultModel.Status == "SUCCESS")
+                                if (inquiryResultModel?.Status == "SUCCESS")
                                     Utils.logFactor();
                                 if (inquiryResultModel != null)
                                 {
@@ -325,18 +328,23 @@ namespace GaldaFen
                                         Utils.FillDataTable(messageDataTable, warning);
                                     }
                                     // The grid cells and the stored header are both updated from
-                                    // the inquiry. A FAILED result blanks the Taxid cell.
-                                    row.Cells["ReqStatus"].Value = CurrentedHeader.ReqStatus = inquiryResultModel.Status;
-                                    row.Cells["UId"].Value = CurrentedHeader.UId = UId;
-                                    row.Cells["RefNum"].Value = CurrentedHeader.RefNum = referenceNumber;
-                                    if (inquiryResultModel.Status != "FAILED")
-                                        row.Cells["Taxid"].Value = CurrentedHeader.Taxid;
-                                    else
-                                        row.Cells["Taxid"].Value = "";
+                                    // the inquiry, on the UI thread. A FAILED result blanks the
+                                    // Taxid cell.
+                                    Invoke(new Action(() =>
+                                    {
+                                        row.Cells["ReqStatus"].Value = CurrentedHeader.ReqStatus = inquiryResultModel.Status;
+                                        row.Cells["UId"].Value = CurrentedHeader.UId = UId;
+                                        row.Cells["RefNum"].Value = CurrentedHeader.RefNum = referenceNumber;
+                                        if (inquiryResultModel.Status != "FAILED")
+                                            row.Cells["Taxid"].Value = CurrentedHeader.Taxid;
+                                        else
+                                            row.Cells["Taxid"].Value = "";
+                                    }));
                                 }
                             }
-                            // The database status is set from the first result only.
-                            dbInt.UpdateTaxPayersRepOps(inquiryResultModels[0].Status, UId);
+                            // The database status is set from the first result only, when there is one.
+                            if (inquiryResultModels.FirstOrDefault() != null)
+                                dbInt.UpdateTaxPayersRepOps(inquiryResultModels[0].Status, UId);
                         }
                     });
 
@@ -461,7 +469,7 @@ namespace GaldaFen
                 MessageBox.Show("طول فیلد شماره منحصر به فرد مالیاتی کمتر از 22 رقم میباشد");
                 return;
             }
-            if (TaxId == "" || (TaxId == null && txtFactorNo.Text == "" || txtFactorNo.Text == null
+            if (TaxId == "" || (TaxId == null || txtFactorNo.Text == "" || txtFactorNo.Text == null
                 || pdpFactorDate.PersianDate.ToString() == "" || cmbFactorType.SelectedValue == null || cmbIns.SelectedValue == null))
             {
                 MessageBox.Show("لطفا تمامی خانه هارا پر کنید.");
@@ -500,8 +508,8 @@ namespace GaldaFen
                     DateTime epochDate = new DateTime(1970, 1, 1, 00, 00, 00, DateTimeKind.Utc);
                     int[] dateConvertedInt = Array.ConvertAll(FactorDate.Substring(0, 10).Split('/'), int.Parse);
                     int[] timeConvertedInt = Array.ConvertAll(FactorDate.Substring(10, 8).Split(':'), int.Parse);
-                    // Converts the Persian date and time into a DateTime, which is then measured
-                    // against the Unix epoch.
+                    // Converts the Persian date and the UTC time of day into a DateTime, which is
+                    // then measured against the Unix epoch as it stands.
                     var convertedTarikheMarjooee = new PersianCalendar().ToDateTime(
                                                                   dateConvertedInt[0],
                                                                   dateConvertedInt[1],
@@ -514,7 +522,7 @@ namespace GaldaFen
 
                     // Here indatim is taken in seconds since the epoch, and that value is what
                     // gets stored below.
-                    TimeSpan indatim = convertedTarikheMarjooee.ToUniversalTime() - epochDate;
+                    TimeSpan indatim = convertedTarikheMarjooee - epochDate;
 
                     // The record is inserted directly as SUCCESS with empty UId and reference
                     // number, because nothing is sent to the tax system.
@@ -579,17 +587,19 @@ namespace GaldaFen
         private void txtTaxId_KeyPress(object sender, KeyPressEventArgs e)
         {
             // Any key press replaces the whole field with the trimmed clipboard text, so the field
-            // is filled only by pasting.
+            // is filled only by pasting; the key itself is not typed.
             txtTaxId.Text = Clipboard.GetText().Trim();
+            e.Handled = true;
         }
 
         private void txtTaxIdChangeIns_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Control && e.KeyCode == Keys.V)
             {
-                // Ctrl+V puts in the clipboard text untrimmed. The length check in
-                // btnChangeIns_Click counts any spaces.
+                // Ctrl+V puts in the clipboard text untrimmed, in place of the text box's own
+                // paste. The length check in btnChangeIns_Click counts any spaces.
                 txtTaxIdChangeIns.Text = Clipboard.GetText();
+                e.SuppressKeyPress = true;
             }
         }
 

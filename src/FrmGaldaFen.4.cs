@@ -29,19 +29,20 @@ namespace GaldaFen
             };
 
             var action=TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(listUidFisId);
-            lblLog.Text += "\n btnInquiry_Click step 4 : \n "+ action; 
+            // InquiryInvoice runs on a worker thread; the label is written on the UI thread.
+            Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 4 : \n "+ action));
             if (action != null)
             {
                 foreach (var res in action)
                 {
-                    lblLog.Text += "\n btnInquiry_Click step 5 : \n " + res; 
+                    Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 5 : \n " + res));
                     if (res != null)
                     {
                         // A packet with Data that is not of type "error" carries separate error
                         // and warning arrays; an "error" packet carries only a status text.
                         if (res.Data != null && res.PacketType != "error")
                         {
-                            lblLog.Text += "\n btnInquiry_Click step 6 : \n " + res.Data; 
+                            Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 6 : \n " + res.Data));
 
                             JsonConvert.DeserializeObject(res.Data.ToString() ?? string.Empty);
                             var x = JObject.Parse(res.Data.ToString() ?? string.Empty);
@@ -105,8 +106,9 @@ namespace GaldaFen
 
                 }
                 // Only the first result's status is sent to the database, even when several
-                // results come back.
-                dbInt.UpdateTaxPayersRepOps(action[0].Status, UId);
+                // results come back; an empty list or a null first result leaves it as it is.
+                if (action.FirstOrDefault() != null)
+                    dbInt.UpdateTaxPayersRepOps(action[0].Status, UId);
             }
         }
 

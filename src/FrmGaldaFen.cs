@@ -512,7 +512,7 @@ namespace GaldaFen
                 // Count-2, and the tax id at index 2. The list must therefore hold at least three
                 // items.
                 LastSentInvoiceLbl.Text = "شماره  = " + LastInvoice[LastInvoice.Count - 3] +
-                    "  |  تاریخ = " + d.ToString("hh:mm:ss yyyy/MM/dd", new CultureInfo("fa-IR")) +
+                    "  |  تاریخ = " + d.ToString("HH:mm:ss yyyy/MM/dd", new CultureInfo("fa-IR")) +
                     "  |  شماره منحصر به فرد مالیاتی= " + LastInvoice[2] +
                     "  |  نوع فاکتور = " + LastInvoice[LastInvoice.Count - 2];
 
@@ -545,8 +545,8 @@ namespace GaldaFen
             }
             else if (dataGridViewHeaders.Columns[e.ColumnIndex].HeaderText == Utils.HeaderGridInfo["ReqStatus"].Title)
             {
-                // Only the sent text locks the check cell. Any other status unlocks it again, so
-                // this branch must run after any lock that the setm check has set.
+                // Only the sent text locks the check cell. Any other status unlocks it again, unless
+                // the row's setm is unknown or it is a return without irtaxid, whose lock stays.
                 if (e.Value is string cellValue && cellValue == "فاکتور ارسال شد.")
                 {
                     dataGridViewHeaders.Rows[e.RowIndex].Cells[0].ReadOnly = true;
@@ -555,7 +555,8 @@ namespace GaldaFen
                 else
                 {
                     dataGridViewHeaders.Rows[e.RowIndex].Cells[0].Style.BackColor = Color.White;
-                    dataGridViewHeaders.Rows[e.RowIndex].Cells[0].ReadOnly = false;
+                    dataGridViewHeaders.Rows[e.RowIndex].Cells[0].ReadOnly = (dataGridViewHeaders.Rows[e.RowIndex].Cells["setm"].Value ?? "").ToString() == "نامشخص" ||
+                        (dataGridViewHeaders.Rows[e.RowIndex].Cells["ins"].Value.ToString() == "برگشت از فروش" && dataGridViewHeaders.Rows[e.RowIndex].Cells["irtaxid"].Value == System.DBNull.Value);
                 }
             }
             else if (dataGridViewHeaders.Columns[e.ColumnIndex].HeaderText == Utils.HeaderGridInfo["FactorNo"].Title)
@@ -642,16 +643,16 @@ namespace GaldaFen
             if (!showSentInvoice)
             {
                 DataRow[] rows = RunTimeData.TaxPayerInvoice.Tables["header"].Select("ReqStatus = 'SUCCESS'");
-                // The ids are joined into a list; for example, 12 and 15 give the filter "spfid
-                // NOT IN (12,15)". When no invoice is SUCCESS, the view and its filter are left
-                // unchanged.
-                string strSPFIds = string.Join(",", rows.Select(row => row["spfid"].ToString()).ToArray());
+                // The SPFId and FPId pairs are joined; for example, 12 and 15 of period 2 give the
+                // filter "NOT ((spfid = 12 AND FPId = 2) OR (spfid = 15 AND FPId = 2))". When no
+                // invoice is SUCCESS, the view and its filter are left unchanged.
+                string strSPFIds = string.Join(" OR ", rows.Select(row => $"(spfid = {row["spfid"]} AND FPId = {row["FPId"]})").ToArray());
 
 
                 if (strSPFIds != "")
                 {
                     DataView view = RunTimeData.TaxPayerInvoice.Tables["formattedHeader"].DefaultView;
-                    view.RowFilter = $"spfid NOT IN ({strSPFIds})";
+                    view.RowFilter = $"NOT ({strSPFIds})";
                     dataGridViewHeaders.DataSource = view;
                 }
             }

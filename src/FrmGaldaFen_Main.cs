@@ -24,7 +24,8 @@ namespace GaldaFen
                         str = "0";
 
                     }
-                    int pass = 938452;
+                    // The password is an application setting, so an installation can set its own.
+                    int pass = int.Parse(Properties.Settings.Default.ManualCancellationPassword);
                     // Both text that is not a number and a wrong number show the same error.
                     if (!int.TryParse(str, out int entered) || entered != pass)
                     {
@@ -480,10 +481,9 @@ namespace GaldaFen
                 // value in these date columns is a boxed long, so any other type throws here. For
                 // example, 86,400,000 ms becomes 1970-01-02 00:00.
                 DateTime dateTime = unixTime.AddMilliseconds((long)e.Value);
-                // The fixed shift is 270 minutes (4 h 30 min) on top of the epoch time, so
-                // 1970-01-02 00:00 shows as 1970-01-02 04:30. The DateTime has no time zone
-                // attached, so this shift is the only adjustment applied.
-                dateTime = dateTime.AddMinutes(270);
+                // The epoch time is UTC and is shown in the machine's time zone, so in Tehran
+                // 1970-01-02 00:00 shows as 1970-01-02 03:30.
+                dateTime = dateTime.ToLocalTime();
                 // The fa-IR culture makes yyyy/MM/dd come out in that culture's calendar rather
                 // than the Gregorian one. The time is placed before the date.
                 stringTime = dateTime.ToString("HH:mm:ss yyyy/MM/dd", new System.Globalization.CultureInfo("fa-IR"));

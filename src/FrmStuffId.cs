@@ -68,9 +68,9 @@ public class FrmStuffId : Form
 		// Inputs stay disabled while the lookup awaits, so the query values can't change mid-run;
 		// both exits below re-enable them.
 		cmbFactorType.Enabled = cmbFpid.Enabled = (txtFactorNo.Enabled = false);
-		if (txtFactorNo.Text.Trim().Length == 0)
+		if (txtFactorNo.Text.Trim().Length == 0 || cmbFpid.SelectedValue == null)
 		{
-			MessageBox.Show("شماره فاکتور را وارد کنید!", "اعتبار سنجی داده", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
+			MessageBox.Show(cmbFpid.SelectedValue == null ? "دوره مالی را انتخاب کنید!" : "شماره فاکتور را وارد کنید!", "اعتبار سنجی داده", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 			cmbFactorType.Enabled = cmbFpid.Enabled = (txtFactorNo.Enabled = true);
 			return;
 		}

@@ -63,8 +63,8 @@ public class FrmVerifyKeys : Form
 		publicKey = publicKey.Replace("-----END PUBLIC KEY-----", "");
 		publicKey = publicKey.Replace("\r\n", "");
 		privateKey = privateKey.Replace("\r\n", "");
-		RSA rSACng = RSA.Create();
-		RSACryptoServiceProvider rSACryptoServiceProvider = new RSACryptoServiceProvider();
+		using RSA rSACng = RSA.Create();
+		using RSACryptoServiceProvider rSACryptoServiceProvider = new RSACryptoServiceProvider();
 		try
 		{
 			// The base64 body must be DER SubjectPublicKeyInfo. A key that is not RSA fails this
@@ -86,9 +86,11 @@ public class FrmVerifyKeys : Form
 		try
 		{
 			PemReader pemReader = new PemReader(new StringReader(privateKey));
-			// Any object the reader returns that is not RsaPrivateCrtKeyParameters fails this cast
-			// and is reported as an invalid private key.
-			RSAParameters parameters2 = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)pemReader.ReadObject());
+			// A traditional "RSA PRIVATE KEY" is read as a key pair, whose private half is taken. Any
+			// other object that is not RsaPrivateCrtKeyParameters fails this cast and is reported as
+			// an invalid private key.
+			object privateKeyObject = pemReader.ReadObject();
+			RSAParameters parameters2 = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)(privateKeyObject is AsymmetricCipherKeyPair keyPair ? keyPair.Private : privateKeyObject));
 			rSACryptoServiceProvider.ImportParameters(parameters2);
 		}
 		catch

@@ -72,14 +72,14 @@ namespace GaldaFen
             return value => value != null && texts.TryGetValue(value.ToString(), out string text) ? text : value;
         }
 
-        // Milliseconds since 1970 shown as in the manual-cancellation grid: 270 minutes later, fa-IR.
+        // Milliseconds since 1970 shown as in the manual-cancellation grid: local time, fa-IR.
         private static object DateText(object value)
         {
             if (value == null || value == DBNull.Value)
             {
                 return value;
             }
-            return new DateTime(1970, 1, 1).AddMilliseconds(Convert.ToInt64(value)).AddMinutes(270)
+            return new DateTime(1970, 1, 1).AddMilliseconds(Convert.ToInt64(value)).ToLocalTime()
                 .ToString("HH:mm:ss yyyy/MM/dd", new CultureInfo("fa-IR"));
         }
 

@@ -82,8 +82,12 @@ public class InvoiceJobsTests : IDisposable
         Assert.Equal("فاکتور ارسال شد.", Grid.Rows[1].Cells["ReqStatus"].Value);
         Assert.True(Forms.Field<Button>(form, "btnSend").Enabled);
 
-        var texts = Load(Edited(invoices => { for (int i = 0; i < 4; i++) invoices.RemoveAt(0); }));
+        var texts = Load(Edited(invoices => { for (int i = 0; i < 4; i++) invoices.RemoveAt(0); invoices[1]["header"]["setm"] = -1; }));
         Assert.Contains("104", Assert.Single(texts));
+        // An unknown settlement keeps the check cell locked after the status column is formatted.
+        _ = Grid.Rows[1].Cells["setm"].FormattedValue;
+        _ = Grid.Rows[1].Cells["ReqStatus"].FormattedValue;
+        Assert.True(Grid.Rows[1].Cells[0].ReadOnly);
         Assert.False(Forms.Field<bool>(form, "ValidData"));
         Assert.False(Forms.Field<Button>(form, "btnSend").Enabled);
     }
@@ -187,18 +191,30 @@ public class InvoiceJobsTests : IDisposable
         Assert.False(Grid.Columns["UId"].Visible);
     }
 
+    // On a machine in Tehran's time zone, as the program's users are.
     [Fact]
     public void TheTokenRenewalReArmsItsTimer()
     {
         var tokenTimer = Forms.Field<System.Windows.Forms.Timer>(form, "GetTokenTtimer");
         tokenTimer.Interval = 1;
-        Forms.Call(form, "AutomaticGetToken", null, EventArgs.Empty);
-        Forms.WaitUntil(() => tokenTimer.Interval > 1);
-        Assert.InRange((RunTimeData.TokenExpiresIn.AddMinutes(-2) - DateTime.Now).TotalMilliseconds - tokenTimer.Interval, -60000, 60000);
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tehran");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Forms.Call(form, "AutomaticGetToken", null, EventArgs.Empty);
+            Forms.WaitUntil(() => tokenTimer.Interval > 1);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", null);
+            TimeZoneInfo.ClearCachedData();
+        }
+        Assert.InRange((RunTimeData.TokenExpiresIn.AddMinutes(-2) - DateTime.UtcNow).TotalMilliseconds - tokenTimer.Interval, -60000, 60000);
     }
 
     // AutomaticInquiry: PENDING past InProgressTimeOutInDays and NOT_FOUND past 48 hours become
-    // FAILED; a newer NOT_FOUND stays; a SUCCESS of an FPId 2000 / Ins 3 record becomes CANCEL.
+    // FAILED; a newer NOT_FOUND stays; a SUCCESS of an FPId 2000 / Ins 3 record becomes CANCEL, and
+    // one of an FPId past a short's range is recorded.
     [Fact]
     public void AutomaticInquiryAppliesItsStatusRules()
     {
@@ -218,14 +234,21 @@ public class InvoiceJobsTests : IDisposable
             Environment.SetEnvironmentVariable("TAXCOLLECT_SETTLE_SECONDS", "2");
         }
 
-        Reset();
-        Load(File1);
-        Check(3);
-        Run("btnSend_Click");
-        Thread.Sleep(2500);
-        db.RunQuery("UPDATE __TaxPayersRepOps__ SET Status = 'PENDING', FPId = 2000, Ins = 3 WHERE SPId = 4 AND id > 4");
-        AutomaticInquiry();
+        void SendSettleAndInquire(string update)
+        {
+            Reset();
+            Load(File1);
+            Check(3);
+            Run("btnSend_Click");
+            Thread.Sleep(2500);
+            db.RunQuery(update);
+            AutomaticInquiry();
+        }
+        SendSettleAndInquire("UPDATE __TaxPayersRepOps__ SET Status = 'PENDING', FPId = 2000, Ins = 3 WHERE SPId = 4 AND id > 4");
         Assert.Equal("CANCEL", db.getTaxPayersRepOps(4, 2000, 3)[3]);
+        // A fiscal period id past the range of a short.
+        SendSettleAndInquire("UPDATE __TaxPayersRepOps__ SET Status = 'PENDING', FPId = 40000 WHERE SPId = 4 AND id > 4");
+        Assert.Equal("SUCCESS", db.getTaxPayersRepOps(4, 40000, 1)[3]);
     }
 
     // Valid with no later record after the tax id's, else only strictly between the dates of the

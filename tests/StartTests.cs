@@ -51,7 +51,7 @@ public class StartTests
         Assert.Contains("شناسه یکتای حافظه : A1B2C3", statusBar);
         Assert.Contains(RunTimeData.CompanyName, statusBar);
         Assert.Contains("سرور آزمایشی", statusBar);
-        Assert.True(RunTimeData.TokenExpiresIn > DateTime.Now);
+        Assert.True(RunTimeData.TokenExpiresIn > DateTime.UtcNow);
     }
 
     [Fact]
@@ -65,6 +65,8 @@ public class StartTests
     public void SetUpRunsAgainWithoutErrorAndKeepsTheInnoColumnAndItsIndex()
     {
         var db = new DBInt();
+        // A statement that fails leaves the connection closed for the next one.
+        Assert.ThrowsAny<Exception>(() => db.RunQuery("SELECT * FROM __NoSuchTable__"));
         Assert.True(db.SetUpDB());
         Assert.True(db.ExistColumn("__TaxPayersRepOps__", "inno"));
         Assert.True(db.ExistIndex("__TaxPayersRepOps__", "PK__taxpayersrepops__FPId_Status_Taxid_SPId"));

@@ -70,6 +70,7 @@ public class ToolJobsTests
     [InlineData("pair", "مطابقت دارند")]
     [InlineData("other", "مطابقت ندارد")]
     [InlineData("malformed", "ساختار کلید عمومی معتبر نمی باشد")]
+    [InlineData("pkcs1", "مطابقت دارند")]
     public void KeyCheck_GivesItsThreeOutcomes(string publicKey, string expected)
     {
         AsymmetricCipherKeyPair MakePair()
@@ -81,8 +82,9 @@ public class ToolJobsTests
         string Pem(object o) { var w = new StringWriter(); new PemWriter(w).WriteObject(o); return w.ToString(); }
         var pair = MakePair();
         var form = new FrmVerifyKeys();
-        C<TextBox>(form, "txtPrivateKey").Text = Pem(new Pkcs8Generator(pair.Private));
-        C<TextBox>(form, "txtPublicKey").Text = publicKey == "pair" ? Pem(pair.Public)
+        // "pkcs1": the private key in the traditional "RSA PRIVATE KEY" form.
+        C<TextBox>(form, "txtPrivateKey").Text = publicKey == "pkcs1" ? Pem(pair.Private) : Pem(new Pkcs8Generator(pair.Private));
+        C<TextBox>(form, "txtPublicKey").Text = publicKey == "pair" || publicKey == "pkcs1" ? Pem(pair.Public)
             : publicKey == "other" ? Pem(MakePair().Public) : "-----BEGIN PUBLIC KEY-----\nnot a key\n-----END PUBLIC KEY-----";
         var texts = Dialogs.Capture(() => Forms.Call(form, "btnVerify_Click", null, EventArgs.Empty));
         Assert.Contains(texts, t => t.Contains(expected));
@@ -105,6 +107,14 @@ public class ToolJobsTests
         form.txtFactorNo.Text = " ";
         var texts = Dialogs.Capture(() => Forms.Call(form, "btnShowManualCancellationTab_Click", null, EventArgs.Empty));
         Assert.Contains("شماره فاکتور را وارد کنید!", texts);
+
+        // No fiscal period chosen: said, and the inputs are open again.
+        form.txtFactorNo.Text = "108";
+        var periods = C<ComboBox>(form, "cmbFpid");
+        periods.DataSource = ((DataTable)periods.DataSource).Clone();
+        texts = Dialogs.Capture(() => Forms.Call(form, "btnShowManualCancellationTab_Click", null, EventArgs.Empty));
+        Assert.Contains(texts, t => t.Contains("دوره مالی"));
+        Assert.True(form.txtFactorNo.Enabled);
         form.Close();
     }
 
@@ -208,12 +218,19 @@ public class ToolJobsTests
     public void ManualFunctions_RecordATaxIdByHand_ThenChangeItsSubject()
     {
         string taxId = TaxId(9107);
-        var form = ManualFunctions(taxId, "107");
+        var form = ManualFunctions("", "107");
+        // The tax id fields are filled by pasting; the key itself adds nothing.
+        Clipboard.SetText(taxId);
+        var press = new KeyPressEventArgs('v');
+        Forms.Call(form, "txtTaxId_KeyPress", null, press);
+        Assert.True(press.Handled);
         var texts = Dialogs.Capture(() => Forms.Call(form, "btnManuallyApply_Click", null, EventArgs.Empty));
         Assert.Contains("شماره منحصر به فرد مالیاتی در تدبیر ذخیره شد.", texts);
         Assert.Equal("SUCCESS", Scalar($"SELECT Status FROM __TaxPayersRepOps__ WHERE TaxId = '{taxId}' AND SPId = 7"));
 
-        C<TextBox>(form, "txtTaxIdChangeIns").Text = taxId;
+        var paste = new KeyEventArgs(Keys.Control | Keys.V);
+        Forms.Call(form, "txtTaxIdChangeIns_KeyDown", null, paste);
+        Assert.True(paste.SuppressKeyPress);
         texts = Dialogs.Capture(() => Forms.Call(form, "btnChangeIns_Click", null, EventArgs.Empty));
         Assert.Contains("موضوع صورت حساب با موفقیت در تدبیر ثبت شد.", texts);
         Assert.Equal(4, Convert.ToInt32(Scalar($"SELECT Ins FROM __TaxPayersRepOps__ WHERE TaxId = '{taxId}'")));

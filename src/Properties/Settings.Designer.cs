@@ -82,5 +82,14 @@ namespace GaldaFen.Properties {
                 this["PrivateKeyPath"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("938452")]
+        public string ManualCancellationPassword {
+            get {
+                return ((string)(this["ManualCancellationPassword"]));
+            }
+        }
     }
 }
