@@ -572,7 +572,10 @@ namespace GaldaFen
                 }
             
             }
-            else if (CdataGridViewHeaders.Columns[e.ColumnIndex].HeaderText == Utils.HeaderGridInfo["FactorNo"].Title && CdataGridViewHeaders.Rows[e.RowIndex].Cells["ins"].Value.ToString() == "4")
+            // When the invoices are read again, the grid formats its old rows while their columns
+            // are being dropped, so the ins and irtaxid columns may already be gone.
+            else if (CdataGridViewHeaders.Columns[e.ColumnIndex].HeaderText == Utils.HeaderGridInfo["FactorNo"].Title && CdataGridViewHeaders.Columns.Contains("ins") && CdataGridViewHeaders.Columns.Contains("irtaxid")
+                && CdataGridViewHeaders.Rows[e.RowIndex].Cells["ins"].Value.ToString() == "4")
             {
                 // A return-from-sale invoice (ins 4) with no irtaxid gets the same yellow
                 // highlight and locked checkbox as an unknown settlement type.

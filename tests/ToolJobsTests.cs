@@ -198,6 +198,12 @@ public class ToolJobsTests
         Forms.Call(form, "btnMCInquiry_Click", null, EventArgs.Empty);
         Forms.WaitUntil(() => !C<ProgressBar>(form, "progressBarMain").Visible, 30);
         Assert.Equal("SUCCESS", Scalar("SELECT Status FROM __TaxPayersRepOps__ WHERE SDesc = 'ابطال دستی'"));
+
+        // Back on the invoices tab the file is read again while the cancellation tab stays open.
+        tabs.SelectedIndex = 0;
+        Application.DoEvents();
+        Dialogs.Capture(() => Forms.Call(form, "LoadInvoices", InvoiceFile));
+        Assert.Equal(104, Convert.ToInt32(Row(mc, 104).Cells["FactorNo"].Value));
         form.Close();
     }
 
