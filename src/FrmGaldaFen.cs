@@ -555,8 +555,9 @@ namespace GaldaFen
                 else
                 {
                     dataGridViewHeaders.Rows[e.RowIndex].Cells[0].Style.BackColor = Color.White;
-                    dataGridViewHeaders.Rows[e.RowIndex].Cells[0].ReadOnly = (dataGridViewHeaders.Rows[e.RowIndex].Cells["setm"].Value ?? "").ToString() == "نامشخص" ||
-                        (dataGridViewHeaders.Rows[e.RowIndex].Cells["ins"].Value.ToString() == "برگشت از فروش" && dataGridViewHeaders.Rows[e.RowIndex].Cells["irtaxid"].Value == System.DBNull.Value);
+                    DataGridViewCellCollection cells = dataGridViewHeaders.Rows[e.RowIndex].Cells;
+                    cells[0].ReadOnly = (cells["setm"].Value ?? "").ToString() == "نامشخص" ||
+                        (cells["ins"].Value.ToString() == "برگشت از فروش" && cells["irtaxid"].Value == System.DBNull.Value);
                 }
             }
             else if (dataGridViewHeaders.Columns[e.ColumnIndex].HeaderText == Utils.HeaderGridInfo["FactorNo"].Title)
