@@ -545,7 +545,7 @@ namespace GaldaFen
             }
         }
 
-        public string[] GetRepatead(int spid, int fpid, int ins )
+        public string[] GetRepeated(int spid, int fpid, int ins )
         {
             int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             // Returns every SUCCESS or PENDING tax ID for this invoice and kind; an empty array

@@ -5,7 +5,7 @@ using TaxCollectData.Library.Dto.Content;
 
 public partial class FrmGaldaFen : Form
 {
-    private async void AutomaticInquiry(System.Object sender, EventArgs e)
+    private async void AutomaticInquiry(object sender, EventArgs e)
     {
         // The automatic inquiry runs for at most 12 hours after startTime and stops the timer once
         // that has passed.
@@ -401,7 +401,7 @@ public partial class FrmGaldaFen : Form
 
     }
 
-    private void tsbAboutUs_Click(Object sender, EventArgs e)
+    private void tsbAboutUs_Click(object sender, EventArgs e)
     {
         new FrmAboutUs().Show();
     }
@@ -414,11 +414,10 @@ public partial class FrmGaldaFen : Form
     {
         this.GetTokenTtimer = new System.Windows.Forms.Timer();
 
-        var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-        var date = new TimeSpan(0, 2, 0);
+        var renewalMargin = new TimeSpan(0, 2, 0);
 
         // TokenExpiresIn is a UTC time, so it is measured from UtcNow.
-        var time = RunTimeData.TokenExpiresIn - DateTime.UtcNow - date;
+        var time = RunTimeData.TokenExpiresIn - DateTime.UtcNow - renewalMargin;
 
         // Timer.Interval must be at least 1. When expiry is less than two minutes away or already
         // past, the timer is created but never started, so no renewal is scheduled.
@@ -443,17 +442,17 @@ public partial class FrmGaldaFen : Form
                                                          .RequestToken();
                                                  });
 
-        var dateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+        var unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
         // ExpiresIn is read as an absolute moment in milliseconds since the Unix epoch, not as a
         // lifetime.
-        RunTimeData.TokenExpiresIn = dateTime
+        RunTimeData.TokenExpiresIn = unixEpoch
             .AddMilliseconds(getTokenResponseDto
                                 .ExpiresIn);
-        var date = new TimeSpan(0, 2, 0);
-        var astimateTime = RunTimeData.TokenExpiresIn - DateTime.UtcNow - date;
+        var renewalMargin = new TimeSpan(0, 2, 0);
+        var waitTime = RunTimeData.TokenExpiresIn - DateTime.UtcNow - renewalMargin;
         // Re-arms the timer for two minutes before the new expiry. If that is less than a
         // millisecond away, the Interval setter throws.
-        this.GetTokenTtimer.Interval = (int)astimateTime.TotalMilliseconds;
+        this.GetTokenTtimer.Interval = (int)waitTime.TotalMilliseconds;
     }
 
     /// <summary>
@@ -461,14 +460,11 @@ public partial class FrmGaldaFen : Form
     /// value through its HeaderFormatMapping converter. Only changes are copied; added or deleted
     /// rows are not.
     /// </summary>
-    public static void Header_RowChanged(System.Object sender,
+    public static void Header_RowChanged(object sender,
         System.Data.DataRowChangeEventArgs e)
     {
         if (e.Action == System.Data.DataRowAction.Change)
         {
-            var check =
-                RunTimeData.TaxPayerInvoice.Tables["formattedHeader"].Columns;
-
             var dataRow = RunTimeData.TaxPayerInvoice.Tables["formattedHeader"]
                 .Select($"SPFId='{e.Row["SPFId"]}' AND FPId='{e.Row["FPId"]}'");
 
@@ -497,7 +493,7 @@ public partial class FrmGaldaFen : Form
         }
     }
 
-    private void toolStripButtonCheckstuffIds_Click(System.Object sender,
+    private void toolStripButtonCheckstuffIds_Click(object sender,
         EventArgs e)
     {
         new FrmStuffId().ShowDialog();
@@ -507,7 +503,7 @@ public partial class FrmGaldaFen : Form
     /// Any cell change runs both checks. Each one compares its grid cell with the stored Header
     /// row, so a prompt appears only when irtaxid or ins really differs.
     /// </summary>
-    private void dataGridViewHeaders_CellValueChanged(System.Object sender,
+    private void dataGridViewHeaders_CellValueChanged(object sender,
         DataGridViewCellEventArgs e)
     {
         if (EditableIrTaxId && this.dataGridViewHeaders.DataSource != null)
@@ -634,7 +630,7 @@ public partial class FrmGaldaFen : Form
 
 
     private void
-        tabControlAllInvoices_SelectedIndexChanged(System.Object sender,
+        tabControlAllInvoices_SelectedIndexChanged(object sender,
         EventArgs e)
     {
         switch (this.tabControlAllInvoices.SelectedTab.Name)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TaxCollectData.Library.Business;
 using TaxCollectData.Library.Dto.Content;
@@ -12,9 +11,6 @@ namespace GaldaFen
 {
     public partial class FrmGaldaFen : Form
     {
-    
-        private delegate void SetCurrentCellDelegate(int rowIndex, int columnIndex);
-
         /// <summary>
         /// Queries the tax authority for one invoice and writes the result back to the in-memory
         /// "Header" row, the header object and the database.
@@ -28,12 +24,12 @@ namespace GaldaFen
                 uidAndFiscalId
             };
 
-            var action=TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(listUidFisId);
+            var inquiryResultModels = TaxApiService.Instance.TaxApis.InquiryByUidAndFiscalId(listUidFisId);
             // InquiryInvoice runs on a worker thread; the label is written on the UI thread.
-            Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 4 : \n "+ action));
-            if (action != null)
+            Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 4 : \n "+ inquiryResultModels));
+            if (inquiryResultModels != null)
             {
-                foreach (var res in action)
+                foreach (var res in inquiryResultModels)
                 {
                     Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 5 : \n " + res));
                     if (res != null)
@@ -44,17 +40,16 @@ namespace GaldaFen
                         {
                             Invoke(new Action(() => lblLog.Text += "\n btnInquiry_Click step 6 : \n " + res.Data));
 
-                            JsonConvert.DeserializeObject(res.Data.ToString() ?? string.Empty);
-                            var x = JObject.Parse(res.Data.ToString() ?? string.Empty);
+                            var inquiryResults = JObject.Parse(res.Data.ToString() ?? string.Empty);
 
                             // Errors get Type 1 and warnings Type 2 so both can share
                             // messageDataTable and still be told apart.
-                            var errors = x["error"].ToObject<List<TaxPayerResultMessage>>();
+                            var errors = inquiryResults["error"].ToObject<List<TaxPayerResultMessage>>();
                             errors.ToList().ForEach(c => c.Type = 1);
                             errors.ToList().ForEach(c => c.SPFId = SPID);
                             errors.ToList().ForEach(c => c.FPId = FPID);
 
-                            var warnings = x["warning"].ToObject<List<TaxPayerResultMessage>>();
+                            var warnings = inquiryResults["warning"].ToObject<List<TaxPayerResultMessage>>();
                             warnings.ToList().ForEach(c => c.Type = 2);
                             warnings.ToList().ForEach(c => c.SPFId = SPID);
                             warnings.ToList().ForEach(c => c.FPId = FPID);
@@ -68,7 +63,7 @@ namespace GaldaFen
                             // An error packet has no message list, so one row with code "5200" and
                             // the packet status as its text is built instead.
                             List<TaxPayerResultMessage> listmessage = new List<TaxPayerResultMessage>();
-                            TaxPayerResultMessage mm = new TaxPayerResultMessage
+                            TaxPayerResultMessage statusMessage = new TaxPayerResultMessage
                             {
                                 code = "5200",
                                 SPFId = SPID,
@@ -76,7 +71,7 @@ namespace GaldaFen
                                 Type = 1,
                                 message = res.Status
                             };
-                            listmessage.Add(mm);
+                            listmessage.Add(statusMessage);
                             Utils.FillDataTable(messageDataTable, listmessage);
                         }
                         // First() throws if no header row matches this SPFId/FPId pair.
@@ -107,8 +102,8 @@ namespace GaldaFen
                 }
                 // Only the first result's status is sent to the database, even when several
                 // results come back; an empty list or a null first result leaves it as it is.
-                if (action.FirstOrDefault() != null)
-                    dbInt.UpdateTaxPayersRepOps(action[0].Status, UId);
+                if (inquiryResultModels.FirstOrDefault() != null)
+                    dbInt.UpdateTaxPayersRepOps(inquiryResultModels[0].Status, UId);
             }
         }
 

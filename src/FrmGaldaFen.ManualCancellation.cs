@@ -65,13 +65,9 @@ namespace GaldaFen
             groupBoxIrTaxIdList.Top = CdataGridViewBodys.Bottom + 5;
             MC_GroupBoxSelectedInvoice.Height = (int)(tabPageManualCancellation.Height * 0.1);
             MC_GroupBoxSelectedInvoice.Top = groupBoxIrTaxIdList.Bottom + 5;
-            Label lbl = lblMCIrTaxId;
-            TextBox txt = txtMCTaxId;
-            Button inquiry = btnMCInquiry;
-            Button canc = btnManualCancel;
             // The input row sits under the selected-invoice box. The label is then nudged down 2
             // to line up with the text box.
-            txt.Top = pdpManualCancel.Top = canc.Top = inquiry.Top = lbl.Top = MC_GroupBoxSelectedInvoice.Bottom + 5;
+            txtMCTaxId.Top = pdpManualCancel.Top = btnManualCancel.Top = btnMCInquiry.Top = lblMCIrTaxId.Top = MC_GroupBoxSelectedInvoice.Bottom + 5;
             lblMCIrTaxId.Top += 2;
         }
 
@@ -91,7 +87,7 @@ namespace GaldaFen
             });
             // Keep only invoices for which more than one tax id exists. Invoices with zero or one
             // id have nothing to choose between, so they are dropped from the list.
-            MC_headers.RemoveAll(x => dbInt.GetRepatead(x.SPFId, x.FPId, x.ins).Count() <= 1);
+            MC_headers.RemoveAll(x => dbInt.GetRepeated(x.SPFId, x.FPId, x.ins).Count() <= 1);
 
             CdataGridViewHeaders.DataSource = MC_headers;
             MC_toolStripLabelInvoiceCount.Text = "تعداد : " + MC_headers.Count.ToString();
@@ -223,9 +219,9 @@ namespace GaldaFen
                         return;
                     }
                 }
-                var statu = CdataGridViewHeaders.Rows[e.RowIndex].Cells["ReqStatus"].Value != null ? CdataGridViewHeaders.Rows[e.RowIndex].Cells["ReqStatus"].Value.ToString() : "";
+                var reqStatus = CdataGridViewHeaders.Rows[e.RowIndex].Cells["ReqStatus"].Value != null ? CdataGridViewHeaders.Rows[e.RowIndex].Cells["ReqStatus"].Value.ToString() : "";
                 // FAILED invoices are never selectable in either mode.
-                if (statu.Contains("FAILED"))
+                if (reqStatus.Contains("FAILED"))
                 {
                     return;
                 }
@@ -275,14 +271,14 @@ namespace GaldaFen
             // One radio button is made per tax id, laid out right to left by count. Each button is
             // 18% of the box width, e.g. a box 500 wide gives buttons 90 wide, and the first
             // starts at 450 - 60 = 390.
-            string[] repatedTaxId = dbInt.GetRepatead(SPFId, FPId, ins);
+            string[] repeatedTaxIds = dbInt.GetRepeated(SPFId, FPId, ins);
 
             int count = 0;
             // Create Tax Id buttons
             groupBoxIrTaxIdList.Controls.Clear();
             // Clearing the text box means no tax id is chosen until a radio button is clicked.
             txtMCTaxId.Text = "";
-            foreach (string taxid in repatedTaxId)
+            foreach (string taxid in repeatedTaxIds)
             {
                 RadioButton btn = new RadioButton
                 {
@@ -579,7 +575,7 @@ namespace GaldaFen
             {
                 // A return-from-sale invoice (ins 4) with no irtaxid gets the same yellow
                 // highlight and locked checkbox as an unknown settlement type.
-                bool IsTaxidEmpty = CdataGridViewHeaders.Rows[e.RowIndex].Cells["irtaxid"].Value == null || CdataGridViewHeaders.Rows[e.RowIndex].Cells["irtaxid"].Value as string == "" ? true : false;
+                bool IsTaxidEmpty = CdataGridViewHeaders.Rows[e.RowIndex].Cells["irtaxid"].Value == null || CdataGridViewHeaders.Rows[e.RowIndex].Cells["irtaxid"].Value as string == "";
                 if (IsTaxidEmpty)
                 {
                     CdataGridViewHeaders.Rows[e.RowIndex].DefaultCellStyle.BackColor = System.Drawing.Color.Yellow;

@@ -1,24 +1,15 @@
-using ClosedXML.Excel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using TaxCollectData.Library.Business;
 using TaxCollectData.Library.Dto.Content;
-using TaxCollectData.Library.Dto.Transfer;
-using TaxCollectData.Library.Dto.Response;
-using System.IO.Compression;
 using System.Globalization;
 using System.Threading;
-using System.Net.NetworkInformation;
-using System.Drawing.Printing;
-using SPPC.CPConvertor;
-using System.Net.Sockets;
 
 namespace GaldaFen
 {
@@ -168,7 +159,6 @@ namespace GaldaFen
                                         Utils.logFactor();
                                     if (inquiryResultModel.Data != null)
                                     {
-                                        var results = JsonConvert.DeserializeObject(inquiryResultModel.Data.ToString());
                                         var inquiryResults = JObject.Parse(inquiryResultModel.Data.ToString());
                                         bool success = (bool)inquiryResults["success"];
                                         int SPFId = Convert.ToInt32(row.Cells["SPFId"].Value);
@@ -259,11 +249,11 @@ namespace GaldaFen
                 // Runs the row's click handler for each row in turn, as if the user had selected
                 // it.
                 CdataGridViewHeaders_CellClick(null, new DataGridViewCellEventArgs(0, row.Index));
-                // Despite its name, success is true only when the row's status contains PENDING. A
-                // null cell counts as an empty string.
-                bool success = (row.Cells["ReqStatus"].Value != null ? row.Cells["ReqStatus"].Value.ToString() : "").Contains("PENDING");
+                // True only when the row's status contains PENDING. A null cell counts as an empty
+                // string.
+                bool isPending = (row.Cells["ReqStatus"].Value != null ? row.Cells["ReqStatus"].Value.ToString() : "").Contains("PENDING");
                 bool MC_CheckBox_Value = row.Cells["MC_CheckBox"].Value != null ? (bool)row.Cells["MC_CheckBox"].Value : false;
-                if (success && MC_CheckBox_Value)
+                if (isPending && MC_CheckBox_Value)
                 {
                     selectedRowCount += 1;
                     int SPFId = Convert.ToInt32(row.Cells["SPFId"].Value);
@@ -307,7 +297,6 @@ namespace GaldaFen
                                 {
                                     if (inquiryResultModel.Data != null)
                                     {
-                                        var results = JsonConvert.DeserializeObject(inquiryResultModel.Data.ToString());
                                         var inquiryResults = JObject.Parse(inquiryResultModel.Data.ToString());
                                         bool success = (bool)inquiryResults["success"];
 
@@ -411,25 +400,25 @@ namespace GaldaFen
         }
         public void setInsComboListItem(ComboBox comboBox)
         {
-            Dictionary<string, int> iinsList = new Dictionary<string, int>();
-            iinsList.Add("اصلی", 1);
-            iinsList.Add("اصلاحی", 2);
-            iinsList.Add("ابطالی", 3);
-            iinsList.Add("برگشتی", 4);
+            Dictionary<string, int> insList = new Dictionary<string, int>();
+            insList.Add("اصلی", 1);
+            insList.Add("اصلاحی", 2);
+            insList.Add("ابطالی", 3);
+            insList.Add("برگشتی", 4);
             comboBox.ValueMember = "Value";
             comboBox.DisplayMember = "Key";
-            comboBox.DataSource = new BindingSource(iinsList, null);
+            comboBox.DataSource = new BindingSource(insList, null);
         }
         public void setInsChangeInsComboListItem(ComboBox comboBox)
         {
-            Dictionary<string, int> iinsList = new Dictionary<string, int>();
+            Dictionary<string, int> insList = new Dictionary<string, int>();
 
             // Only the return subject (4) is offered, and the combo box is locked to it.
-            iinsList.Add("برگشتی", 4);
+            insList.Add("برگشتی", 4);
             comboBox.ValueMember = "Value";
             comboBox.DisplayMember = "Key";
             comboBox.Enabled = false;
-            comboBox.DataSource = new BindingSource(iinsList, null);
+            comboBox.DataSource = new BindingSource(insList, null);
         }
         public void setFactorFPIdComboListItem()
         {
@@ -448,9 +437,6 @@ namespace GaldaFen
 
         private void btnManuallyApply_Click(object sender, EventArgs e)
         {
-
-            CodepageConvertor convertor = new CodepageConvertor();
-
             if (pdpFactorDate.PersianDate.ToString() == "")
             {
                 MessageBox.Show("لطفا تاریخ را وارد کنید.");
@@ -510,7 +496,7 @@ namespace GaldaFen
                     int[] timeConvertedInt = Array.ConvertAll(FactorDate.Substring(10, 8).Split(':'), int.Parse);
                     // Converts the Persian date and the UTC time of day into a DateTime, which is
                     // then measured against the Unix epoch as it stands.
-                    var convertedTarikheMarjooee = new PersianCalendar().ToDateTime(
+                    var convertedFactorDate = new PersianCalendar().ToDateTime(
                                                                   dateConvertedInt[0],
                                                                   dateConvertedInt[1],
                                                                   dateConvertedInt[2],
@@ -522,7 +508,7 @@ namespace GaldaFen
 
                     // Here indatim is taken in seconds since the epoch, and that value is what
                     // gets stored below.
-                    TimeSpan indatim = convertedTarikheMarjooee - epochDate;
+                    TimeSpan indatim = convertedFactorDate - epochDate;
 
                     // The record is inserted directly as SUCCESS with empty UId and reference
                     // number, because nothing is sent to the tax system.

@@ -163,8 +163,7 @@ namespace GaldaFen
 
 
                 // A null cell counts as unchecked, so the first click checks it.
-                bool b = !(bool)(checkCell.Value ?? false);
-                checkCell.Value = b;
+                checkCell.Value = !(bool)(checkCell.Value ?? false);
                 // Unchecking the last selected row returns the grid to send mode, so the next
                 // first selection chooses the mode again.
                 if (SelectdInvoices() == 0)
@@ -220,8 +219,8 @@ namespace GaldaFen
             {
                 foreach (DataGridViewRow dataGridViewRow in dataGridViewHeaders.Rows)
                 {
-                    int SPFId = Convert.ToInt32(dataGridViewHeaders.Rows[dataGridViewRow.Index].Cells["SPFId"].Value);
-                    int FPId = Convert.ToInt32(dataGridViewHeaders.Rows[dataGridViewRow.Index].Cells["FPId"].Value);
+                    int SPFId = Convert.ToInt32(dataGridViewRow.Cells["SPFId"].Value);
+                    int FPId = Convert.ToInt32(dataGridViewRow.Cells["FPId"].Value);
                     string reqStatus = RunTimeData.TaxPayerInvoice.Tables["header"].Select($"SPFId={SPFId} AND FPId={FPId}").First()["ReqStatus"].ToString();
 
                     // Read-only rows are skipped, so select-all never checks sent or blocked
@@ -322,7 +321,7 @@ namespace GaldaFen
                 {
                     dataGridViewHeaders.Columns[column.Key].HeaderText = column.Value.Title;
                     dataGridViewHeaders.Columns[column.Key].AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCells;
-                    dataGridViewHeaders.Columns[column.Key].Visible = (column.Value.Isdetail ? false : true) || RunTimeData.ShowDetails;
+                    dataGridViewHeaders.Columns[column.Key].Visible = !column.Value.Isdetail || RunTimeData.ShowDetails;
                     dataGridViewHeaders.Columns[column.Key].SortMode = DataGridViewColumnSortMode.NotSortable;
 
                     if (!RunTimeData.ShowDetails && dataGridViewHeaders.Columns.GetColumnsWidth(DataGridViewElementStates.Visible) < dataGridViewHeaders.Width)
@@ -372,7 +371,7 @@ namespace GaldaFen
                 {
                     dataGridViewBodys.Columns[column.Key].HeaderText = column.Value.Title;
                     dataGridViewBodys.Columns[column.Key].AutoSizeMode = DataGridViewAutoSizeColumnMode.AllCells;
-                    dataGridViewBodys.Columns[column.Key].Visible = (column.Value.Isdetail ? false : true) || RunTimeData.ShowDetails;
+                    dataGridViewBodys.Columns[column.Key].Visible = !column.Value.Isdetail || RunTimeData.ShowDetails;
                 }
             }
             if (!RunTimeData.ShowDetails && dataGridViewBodys.Columns.GetColumnsWidth(DataGridViewElementStates.Visible) < dataGridViewBodys.Width)
@@ -413,29 +412,27 @@ namespace GaldaFen
                 // Each row goes through the CellClick handler before its status is read.
                 dataGridViewHeaders_CellClick(null, new DataGridViewCellEventArgs(0, row.Index));
 
-                string[] array = new string[] { "PENDING", "IN_PROGRESS" };
+                string[] pendingStatuses = new string[] { "PENDING", "IN_PROGRESS" };
 
                 int spid = Convert.ToInt32(row.Cells["SPFId"].Value);
                 int fpid = Convert.ToInt32(row.Cells["FPId"].Value);
 
                 // The status comes from the underlying header table, not from the grid cell.
                 string reqStatus = RunTimeData.TaxPayerInvoice.Tables["header"].Select($"SPFId={spid} AND FPId={fpid}").First()["ReqStatus"].ToString();
-                bool a = array.Contains(reqStatus);
-                bool b = row.Cells["CheckBox"].Value != null ? (bool)row.Cells["CheckBox"].Value : false;
-                lblLog.Text += "\n btnInquiry_Click step 1 : \n" + a.ToString() + " - " + b.ToString();
+                bool isPending = pendingStatuses.Contains(reqStatus);
+                bool isChecked = row.Cells["CheckBox"].Value != null ? (bool)row.Cells["CheckBox"].Value : false;
+                lblLog.Text += "\n btnInquiry_Click step 1 : \n" + isPending.ToString() + " - " + isChecked.ToString();
                 // Only rows that are checked and still PENDING or IN_PROGRESS are inquired; all
                 // other rows are skipped.
-                if (a & b)
+                if (isPending & isChecked)
                 {
-                    (int SPID, int FPID) fg = (spid, fpid);
-
                     TaxPayerHeader CurrentedHeader = new TaxPayerHeader();
                     lblLog.Text += "\n btnInquiry_Click step 2 : \n " + CurrentedHeader.ToString();
                     // If no taxPayerData entry matches the pair, the empty TaxPayerHeader created
                     // above is passed on.
                     foreach (var taxPayerData in RunTimeData.taxPayerData)
                     {
-                        if (taxPayerData.header.SPFId == fg.SPID && taxPayerData.header.FPId == fg.FPID)
+                        if (taxPayerData.header.SPFId == spid && taxPayerData.header.FPId == fpid)
                         {
                             CurrentedHeader = taxPayerData.header;
                             break;
@@ -447,7 +444,7 @@ namespace GaldaFen
                     string referenceNumber = row.Cells["RefNum"].Value.ToString();
                     var uidAndFiscalId = new UidAndFiscalId(UId, RunTimeData.MemoryId);
 
-                    lblLog.Text += "\n btnInquiry_Click step 3 : \n UId: " + UId.ToString() + "\n referenceNumber: " + referenceNumber.ToString() + "\n uidAndFiscalId: " + uidAndFiscalId.ToString();
+                    lblLog.Text += "\n btnInquiry_Click step 3 : \n UId: " + UId + "\n referenceNumber: " + referenceNumber + "\n uidAndFiscalId: " + uidAndFiscalId.ToString();
                     string tempDebug = "";
                     // Inquiries run one at a time on a worker thread. Awaiting each one keeps the
                     // form responsive, and tempDebug is read only after that call has finished.
@@ -503,16 +500,16 @@ namespace GaldaFen
             {
                 groupBoxLastInvoice.Visible = true;
                 string[] formats = { "M/d/yyyy hh:mm:ss tt", "MM/dd/yyyy HH:mm:ss", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm" };
-                // The last element holds the send time. An empty value is replaced by a fixed date
-                // so that ParseExact gets a string that matches one of the formats. With a null
+                // The last element holds the invoice's date and time. An empty value is replaced by
+                // a fixed date so that ParseExact gets a string that matches one of the formats. With a null
                 // provider the current culture is used, which affects the AM/PM format.
-                var d = DateTime.ParseExact(LastInvoice[LastInvoice.Count - 1] != "" ? LastInvoice[LastInvoice.Count - 1] : "1990-01-01 00:00:00", formats, null, DateTimeStyles.None);
+                var invoiceDate = DateTime.ParseExact(LastInvoice[LastInvoice.Count - 1] != "" ? LastInvoice[LastInvoice.Count - 1] : "1990-01-01 00:00:00", formats, null, DateTimeStyles.None);
 
                 // The list layout read here is: the invoice number at Count-3, the invoice type at
                 // Count-2, and the tax id at index 2. The list must therefore hold at least three
                 // items.
                 LastSentInvoiceLbl.Text = "شماره  = " + LastInvoice[LastInvoice.Count - 3] +
-                    "  |  تاریخ = " + d.ToString("HH:mm:ss yyyy/MM/dd", new CultureInfo("fa-IR")) +
+                    "  |  تاریخ = " + invoiceDate.ToString("HH:mm:ss yyyy/MM/dd", new CultureInfo("fa-IR")) +
                     "  |  شماره منحصر به فرد مالیاتی= " + LastInvoice[2] +
                     "  |  نوع فاکتور = " + LastInvoice[LastInvoice.Count - 2];
 
