@@ -38,9 +38,9 @@ namespace GaldaFen
             {
                 SqlConnectionStringBuilder = new SqlConnectionStringBuilder();
                 SqlConnectionStringBuilder.DataSource = readServerAdressFromSys();
-                FrmDataBaseInfo f1 = new FrmDataBaseInfo();
+                FrmDataBaseInfo frmDataBaseInfo = new FrmDataBaseInfo();
 
-                if (f1.ShowDialog() != DialogResult.OK)
+                if (frmDataBaseInfo.ShowDialog() != DialogResult.OK)
                 {
                     Settings.Default.TadbirPath = "";
                     Settings.Default.Save();
@@ -164,17 +164,17 @@ namespace GaldaFen
                 var result = command.ExecuteScalar();
                 // The new row id is one more than the current largest id, or 1 when the table is
                 // empty.
-                int SvId = ((result == DBNull.Value || result == null)? 0 : Convert.ToInt32(result)) + 1;
+                int newId = ((result == DBNull.Value || result == null)? 0 : Convert.ToInt32(result)) + 1;
 
                 // Rows are tagged 1 for the test server when the current server URL contains
                 // "sandbox", else 0; every lookup below filters on this flag so test and live
                 // history never mix.
-                int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+                int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
                 command = new SqlCommand();
                 // The VALUES list is positional, so it must match the table's column order,
                 // including the inno column that SetUpDB adds last.
                 command.CommandText = "insert into __TaxPayersRepOps__ values (@id,@SPId,@TaxId,@Status,@SDesc,@CreatDate,@UId,@RefNum,@FPId,@IrTaxId,@IsSandbox,@Ins,@inno)";
-                command.Parameters.AddWithValue("id", SvId);
+                command.Parameters.AddWithValue("id", newId);
                 command.Parameters.AddWithValue("SPId", spid);
                 command.Parameters.AddWithValue("TaxId", taxid);
                 command.Parameters.AddWithValue("Status", status);
@@ -186,7 +186,7 @@ namespace GaldaFen
                 command.Parameters.AddWithValue("RefNum", RefNum);
                 command.Parameters.AddWithValue("FPId", FPId);
                 command.Parameters.AddWithValue("IrTaxId", IrTaxId);
-                command.Parameters.AddWithValue("IsSandbox", boolVal);
+                command.Parameters.AddWithValue("IsSandbox", isSandbox);
                 command.Parameters.AddWithValue("Ins", Ins);
                 // inno is the ten characters from zero-based index 11 of the tax ID, read as
                 // hexadecimal; "00000000FF" there gives 255. An empty tax ID stores NULL, and a
@@ -246,7 +246,7 @@ namespace GaldaFen
             try
             {
                 connection.Open();
-                int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+                int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
                 SqlCommand command = new SqlCommand();
                 // Changes every row with this tax ID on the current server flag, not just the
                 // latest one.
@@ -255,7 +255,7 @@ namespace GaldaFen
                 command.Parameters.AddWithValue("UId", UId);
                 command.Parameters.AddWithValue("RefNum", RefNum);
                 command.Parameters.AddWithValue("TaxId", TaxId);
-                command.Parameters.AddWithValue("IsSandbox", boolVal);
+                command.Parameters.AddWithValue("IsSandbox", isSandbox);
                 command.Connection = connection;
                 int returnValue = command.ExecuteNonQuery();
                 connection.Close();
@@ -354,10 +354,10 @@ namespace GaldaFen
 
         public string[] GetRequestOps(int spid ,int fpid, int ins )
         {
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             // The inner query picks the largest id among the matching non-FAILED rows and the
             // outer one repeats the filters, so at most one row comes back.
-            string sql = string.Format("SELECT * FROM __TaxPayersRepOps__ WHERE id=(select MAX(id) from __TaxPayersRepOps__ where spid={0} AND fpid={1} AND Ins = {2} AND Status != 'FAILED' AND TaxId like @MemoryId + '%'  AND IsSandbox = {3}) AND spid={0} AND fpid={1} AND Ins = {2} AND Status != 'FAILED' AND TaxId like @MemoryId + '%' AND IsSandbox = {3}", spid, fpid, ins, boolVal);
+            string sql = string.Format("SELECT * FROM __TaxPayersRepOps__ WHERE id=(select MAX(id) from __TaxPayersRepOps__ where spid={0} AND fpid={1} AND Ins = {2} AND Status != 'FAILED' AND TaxId like @MemoryId + '%'  AND IsSandbox = {3}) AND spid={0} AND fpid={1} AND Ins = {2} AND Status != 'FAILED' AND TaxId like @MemoryId + '%' AND IsSandbox = {3}", spid, fpid, ins, isSandbox);
             string[] row = new string[12];
             // "-1" in the first slot tells the caller no row matched; the other slots stay null
             // then.
@@ -394,8 +394,8 @@ namespace GaldaFen
 
         public int[] GetSentTypes(int spid, int fpid)
         {
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
-            string sql = string.Format("select Ins from __TaxPayersRepOps__ where spid={0} AND fpid={1} AND Status IN ('SUCCESS','PENDING','IN_PROGRESS') AND TaxId like @MemoryId + '%' AND IsSandbox = {2}", spid, fpid, boolVal);
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            string sql = string.Format("select Ins from __TaxPayersRepOps__ where spid={0} AND fpid={1} AND Status IN ('SUCCESS','PENDING','IN_PROGRESS') AND TaxId like @MemoryId + '%' AND IsSandbox = {2}", spid, fpid, isSandbox);
             // Holds at most ten Ins values; unused slots stay 0 and extra rows are ignored.
             int[] row = new int[10];
             DataTable dt = new DataTable();
@@ -424,10 +424,10 @@ namespace GaldaFen
 
         public long GetLastInno()
         {
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             // The largest ten-character serial is found by string comparison and then read as
             // hexadecimal; no matching row gives 0.
-            var command = new SqlCommand(string.Format("select max(SUBSTRING(TaxId,12,10)) as inno from __TaxPayersRepOps__ where TaxId like @MemoryId + '%' AND IsSandbox = {0}", boolVal), connection);
+            var command = new SqlCommand(string.Format("select max(SUBSTRING(TaxId,12,10)) as inno from __TaxPayersRepOps__ where TaxId like @MemoryId + '%' AND IsSandbox = {0}", isSandbox), connection);
             command.Parameters.AddWithValue("MemoryId", RunTimeData.MemoryId ?? "");
             connection.Open();
             
@@ -439,7 +439,7 @@ namespace GaldaFen
 
         public DataTable PreviousInvoicehasNotBeenSent(int spid, int durationValidatetion, int fpid)
         {
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             DataTable dt = new DataTable();            
             // Lists earlier invoices of the period that have articles, fall inside the validity
             // window and have no SUCCESS row for this memory ID on the current server flag.
@@ -456,7 +456,7 @@ namespace GaldaFen
                         AND not exists (select TPO.SPId from __TaxPayersRepOps__ TPO where TPO.FPId=SPF.FPId AND Status = 'SUCCESS' AND SUBSTRING(TPO.TaxId,1,6)=@MemoryId AND TPO.SPId=SPF.Id AND IsSandbox = {3}) ";
             // The cutoff is durationValidatetion days before now, written with en-US so the digits
             // and calendar are Gregorian and Latin whatever the user's culture.
-            sql = string.Format(sql, fpid, spid, DateTime.Now.AddDays(-durationValidatetion).ToString("yyyy-MM-dd HH:mm:ss.fff", new CultureInfo("en-US")) , boolVal);
+            sql = string.Format(sql, fpid, spid, DateTime.Now.AddDays(-durationValidatetion).ToString("yyyy-MM-dd HH:mm:ss.fff", new CultureInfo("en-US")) , isSandbox);
             SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sql,connectionString);
             // This query may take up to 100 seconds before the command times out.
             sqlDataAdapter.SelectCommand.CommandTimeout = 100;
@@ -487,12 +487,12 @@ namespace GaldaFen
                                             from __TaxPayersRepOps__ TPO LEFT JOIN __SPFactor__ SPF on TPO.SPId=SPF.Id and TPO.FPId=SPF.FPId WHERE Status = 'SUCCESS' AND TaxId like @MemoryId + '%' AND IsSandbox = {0}  ORDER BY TPO.Id DESC", RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0), connection);
             command.Parameters.AddWithValue("MemoryId", RunTimeData.MemoryId ?? "");
             connection.Open();
-            var x = command.ExecuteReader();          
-            while (x.Read())
+            var reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                for (int i = 0; i < x.FieldCount; i++)
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    result.Add(x.GetValue(i).ToString());
+                    result.Add(reader.GetValue(i).ToString());
                 }
             }
             connection.Close();
@@ -547,20 +547,18 @@ namespace GaldaFen
 
         public string[] GetRepeated(int spid, int fpid, int ins )
         {
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             // Returns every SUCCESS or PENDING tax ID for this invoice and kind; an empty array
             // means none.
-            string sql = $"select TaxId from __TaxPayersRepOps__ where Status IN ('SUCCESS','PENDING') AND spid={spid} and fpid={fpid} and ins={ins} and TaxId like @MemoryId + '%' AND IsSandbox = {boolVal}";
-            string[] row = new string[0];
+            string sql = $"select TaxId from __TaxPayersRepOps__ where Status IN ('SUCCESS','PENDING') AND spid={spid} and fpid={fpid} and ins={ins} and TaxId like @MemoryId + '%' AND IsSandbox = {isSandbox}";
             DataTable dt = new DataTable();
             SqlDataAdapter sqlDataAdapter = new SqlDataAdapter(sql, connectionString);
             sqlDataAdapter.SelectCommand.Parameters.AddWithValue("MemoryId", RunTimeData.MemoryId ?? "");
             sqlDataAdapter.Fill(dt);
-            row = new string[dt.Rows.Count];
+            string[] row = new string[dt.Rows.Count];
             for (int i = 0; i < dt.Rows.Count; i++)
             {
-                string inno = dt.Rows[i]["TaxId"].ToString();
-                row[i] = inno;
+                row[i] = dt.Rows[i]["TaxId"].ToString();
             }
             return row;
         }
@@ -663,13 +661,12 @@ namespace GaldaFen
                 END AS 'سرور اصلی / آزمایشی',
                 UId AS 'شناسه یکتای درخواست',
                 RefNum AS 'شماره مرجع'from __TaxPayersRepOps__ TPRO LEFT JOIN __SPFactor__ SP ON TPRO.SPId = SP.Id AND TPRO.FPId = SP.FPId where TPRO.CreatDate between @startDate AND @endDate order by CreatDate , FactorNo";
-            string s =  sql.ToString();
             // The query text is also placed on the Windows clipboard, which needs the calling
             // thread to be an STA UI thread.
-            Clipboard.SetText(s);
+            Clipboard.SetText(sql);
             try
             {                
-                SqlDataAdapter da = new SqlDataAdapter(s, connectionString);
+                SqlDataAdapter da = new SqlDataAdapter(sql, connectionString);
                 // The range is passed as text and converted by SQL Server when compared with
                 // CreatDate.
                 da.SelectCommand.Parameters.AddWithValue("startDate", sratDate ?? "");
@@ -696,13 +693,13 @@ namespace GaldaFen
                 var command = new SqlCommand();
                 command.CommandText = "SELECT * FROM __FiscalPeriod__ WHERE Id = (SELECT MAX(id) FROM __FiscalPeriod__)";
                 command.Connection = connection;
-                var returnValue = command.ExecuteReader();
-                returnValue.Read();
+                var reader = command.ExecuteReader();
+                reader.Read();
                 // Columns 3 and 4 of the newest fiscal period are read by position and printed
                 // with fa-IR, which formats them in the Persian calendar.
-                result[0] = ((DateTime)returnValue.GetValue(3)).ToString("yyyy/MM/dd", new CultureInfo("fa-IR"));
-                result[1] = ((DateTime)returnValue.GetValue(4)).ToString("yyyy/MM/dd", new CultureInfo("fa-IR"));
-                returnValue.Close();
+                result[0] = ((DateTime)reader.GetValue(3)).ToString("yyyy/MM/dd", new CultureInfo("fa-IR"));
+                result[1] = ((DateTime)reader.GetValue(4)).ToString("yyyy/MM/dd", new CultureInfo("fa-IR"));
+                reader.Close();
                 connection.Close();
                 return result;
             }
@@ -1096,17 +1093,16 @@ END";
         public List<string> getTaxPayersRepOps(int spid, int fpid, int ins)
         {
             List<string> result = new List<string>();
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
-            string inno = RunTimeData.MemoryId;
-            var command = new SqlCommand($"select top 1 * from __TaxPayersRepOps__ where spid = {spid} AND fpid = {fpid} AND ins = {ins} AND IsSandbox = {boolVal} AND TaxId like @MemoryId + '%' ORDER BY Id DESC", connection);
-            command.Parameters.AddWithValue("MemoryId", inno ?? "");
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            var command = new SqlCommand($"select top 1 * from __TaxPayersRepOps__ where spid = {spid} AND fpid = {fpid} AND ins = {ins} AND IsSandbox = {isSandbox} AND TaxId like @MemoryId + '%' ORDER BY Id DESC", connection);
+            command.Parameters.AddWithValue("MemoryId", RunTimeData.MemoryId ?? "");
             connection.Open();
-            var x = command.ExecuteReader();
-            while (x.Read())
+            var reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                for (int i = 0; i < x.FieldCount; i++)
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    result.Add(x.GetValue(i).ToString());
+                    result.Add(reader.GetValue(i).ToString());
                 }
             }
             connection.Close();
@@ -1116,16 +1112,16 @@ END";
         public List<string> getTaxPayersRepOpsByTaxId(string taxId)
         {
             List<string> result = new List<string>();
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
-            var command = new SqlCommand($"select top 1 * from __TaxPayersRepOps__ where taxId = @taxId AND IsSandbox = {boolVal} ORDER BY Id DESC", connection);
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            var command = new SqlCommand($"select top 1 * from __TaxPayersRepOps__ where taxId = @taxId AND IsSandbox = {isSandbox} ORDER BY Id DESC", connection);
             command.Parameters.AddWithValue("taxId", taxId ?? "");
             connection.Open();
-            var x = command.ExecuteReader();
-            while (x.Read())
+            var reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                for (int i = 0; i < x.FieldCount; i++)
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    result.Add(x.GetValue(i).ToString());
+                    result.Add(reader.GetValue(i).ToString());
                 }
             }
             connection.Close();
@@ -1135,23 +1131,23 @@ END";
         public List<string> getNextFactorByTaxId(string taxId)
         {
             List<string> result = new List<string>();
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             // Joins the next row by id on the same server flag after the newest row with this tax
             // ID; the first column is the invoice date and time joined as text.
             var command = new SqlCommand($@"select CONVERT(VARCHAR(12),CONVERT(date, SPF.SPDate))+' ' + CONVERT(VARCHAR(12), CONVERT(time, SPF.ETime)),*from __SPFactor__ spf inner join 
                 (select top 1 * from __TaxPayersRepOps__ tpr where id >
                 (select top 1 Id from __TaxPayersRepOps__ where TaxId = @taxId and IsSandbox=tpr.IsSandbox Order By Id Desc)
-                and tpr.IsSandbox={boolVal}
+                and tpr.IsSandbox={isSandbox}
                 order by id asc) NextInvoice
                 on(spf.id = NextInvoice.spid and spf.FPId = NextInvoice.FPId)", connection);
             command.Parameters.AddWithValue("taxId", taxId ?? "");
             connection.Open();
-            var x = command.ExecuteReader();
-            while (x.Read())
+            var reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                for (int i = 0; i < x.FieldCount; i++)
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    result.Add(x.GetValue(i).ToString());
+                    result.Add(reader.GetValue(i).ToString());
                 }
             }
             connection.Close();
@@ -1161,22 +1157,22 @@ END";
         public List<string> getPreviousFactorByTaxId(string taxId)
         {
             List<string> result = new List<string>();
-            int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+            int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
             // Same as the next-invoice lookup but takes the row just before, by id.
             var command = new SqlCommand($@"select CONVERT(VARCHAR(12),CONVERT(date, SPF.SPDate))+' ' + CONVERT(VARCHAR(12), CONVERT(time, SPF.ETime)),*from __SPFactor__ spf inner join 
                 (select top 1 * from __TaxPayersRepOps__ tpr where id <
                 (select top 1 Id from __TaxPayersRepOps__ where TaxId = @taxId and IsSandbox=tpr.IsSandbox Order By Id Desc)
-                and tpr.IsSandbox={boolVal}
+                and tpr.IsSandbox={isSandbox}
                 order by id desc) PreviousInvoice
                 on(spf.id = PreviousInvoice.spid and spf.FPId = PreviousInvoice.FPId)", connection);
             command.Parameters.AddWithValue("taxId", taxId ?? "");
             connection.Open();
-            var x = command.ExecuteReader();
-            while (x.Read())
+            var reader = command.ExecuteReader();
+            while (reader.Read())
             {
-                for (int i = 0; i < x.FieldCount; i++)
+                for (int i = 0; i < reader.FieldCount; i++)
                 {
-                    result.Add(x.GetValue(i).ToString());
+                    result.Add(reader.GetValue(i).ToString());
                 }
             }
             connection.Close();
@@ -1188,9 +1184,9 @@ END";
             bool result = false;
             try
             {
-                int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+                int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
                 // Only FAILED rows with this tax ID on the current server flag are deleted.
-                string sql= $"DELETE FROM __TaxPayersRepOps__ WHERE Status = 'FAILED' AND taxId = '{TaxId?.Replace("'", "''")}' AND IsSandbox = {boolVal}";
+                string sql= $"DELETE FROM __TaxPayersRepOps__ WHERE Status = 'FAILED' AND taxId = '{TaxId?.Replace("'", "''")}' AND IsSandbox = {isSandbox}";
                 RunQuery(sql);
                 result = true;
             }
@@ -1259,7 +1255,7 @@ END";
         {
             try
             {
-                int boolVal = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
+                int isSandbox = RunTimeData.ServerUrl.Contains("sandbox") == true ? 1 : 0;
                 connection.Open();
                 SqlCommand command = new SqlCommand();             
                 // status is inserted as raw SQL, so it must be a quoted list such as
@@ -1269,11 +1265,11 @@ END";
                 command.Parameters.AddWithValue("SPId", SPId);
                 command.Parameters.AddWithValue("FactorType", factorType);
                 command.Parameters.AddWithValue("TaxId", TaxId);
-                command.Parameters.AddWithValue("IsSandbox", boolVal);
+                command.Parameters.AddWithValue("IsSandbox", isSandbox);
                 command.Connection = connection;                
-                var returnValue = command.ExecuteReader();
+                var reader = command.ExecuteReader();
                 DataTable dt = new DataTable();
-                dt.Load(returnValue);
+                dt.Load(reader);
                 connection.Close();
                 if(dt.Rows.Count > 0)
                 {

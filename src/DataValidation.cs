@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using GaldaFen;
 
 namespace GaldaFen
 {
@@ -15,37 +14,34 @@ namespace GaldaFen
         {
             ValidationResult result = new ValidationResult();
             int i = 0;
-            var date = DateTimeOffset.FromUnixTimeMilliseconds(DateUnix);
-            var dt = date.DateTime;
-        
+
             DBInt dbInt = new DBInt("");
-            DataTable dtX = new DataTable();
             // 21 is passed as is to the lookup of unsent earlier invoices.
-            dtX =  dbInt.PreviousInvoicehasNotBeenSent(spid, 21, fpid);
-            int x = dtX.Rows.Count;
-            if (x > 0)
+            DataTable unsentInvoices = dbInt.PreviousInvoicehasNotBeenSent(spid, 21, fpid);
+            int unsentCount = unsentInvoices.Rows.Count;
+            if (unsentCount > 0)
             {
-                string s = "\n تعداد فاکتورهای جا مانده : " + x.ToString();
-                s += "\n\n شماره فاکتورهای جامانده:\n";
+                string unsentNumbers = "\n تعداد فاکتورهای جا مانده : " + unsentCount.ToString();
+                unsentNumbers += "\n\n شماره فاکتورهای جامانده:\n";
                 // At most 50 invoice numbers are listed, joined by " - ", while the count shows
                 // the full total.
-                for (int j = 0; j < 50 && j < x; j++)
+                for (int j = 0; j < 50 && j < unsentCount; j++)
                 {
                     if (j != 0)
-                        s += " - ";
-                    s += dtX.Rows[j]["FactorNo"]?.ToString();
+                        unsentNumbers += " - ";
+                    unsentNumbers += unsentInvoices.Rows[j]["FactorNo"]?.ToString();
                 }
                 i++;
 
                 // Adding the milliseconds to 1970-01-01 gives a UTC-based time, which is then
                 // formatted with the fa-IR calendar; for example 0 gives midnight at the epoch.
-                var dd = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                var dr = dd.AddMilliseconds(DateUnix)
+                var epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+                var dateText = epoch.AddMilliseconds(DateUnix)
                     .ToString("HH:mm:ss yyyy/MM/dd", new System.Globalization.CultureInfo("fa-IR"));
-                var s1 = string.Format("کوچکترین تاریخ فاکتور بارگذاری شده، {0} می باشد." +
+                var message = string.Format("کوچکترین تاریخ فاکتور بارگذاری شده، {0} می باشد." +
                                       " جهت رعایت ترتیب توالی سریال ها و تاریخ فاکتورها، ابتدا فاکتورهای " +
-                                      "یک ماه گذشته با تاریخ کمتر از {0} را به ترتیب ارسال کنید.", dr);
-                result.Errors.Add(s1 + "\n" + s);
+                                      "یک ماه گذشته با تاریخ کمتر از {0} را به ترتیب ارسال کنید.", dateText);
+                result.Errors.Add(message + "\n" + unsentNumbers);
             }
             // i only becomes nonzero when unsent invoices exist, so Valid is false exactly when an
             // error was added.
@@ -64,31 +60,28 @@ namespace GaldaFen
 
             ValidationResult result = new ValidationResult();
             int i = 0;
-            var date = DateTimeOffset.FromUnixTimeMilliseconds(minDateUnix);
-            var dt = date.DateTime;
 
             DBInt dbInt = new DBInt("");
-            DataTable dtX = new DataTable();
-            dtX = dbInt.PreviousInvoicehasNotBeenSent(spid, 21, fpid);
-            int x = dtX.Rows.Count;
-            if (x > 0)
+            DataTable unsentInvoices = dbInt.PreviousInvoicehasNotBeenSent(spid, 21, fpid);
+            int unsentCount = unsentInvoices.Rows.Count;
+            if (unsentCount > 0)
             {
-                string s = $"\n شماره فاکتورهای جامانده ( تعداد: {x.ToString()} ) :\n";
-                for (int j = 0; j < 50 && j < x; j++)
+                string unsentNumbers = $"\n شماره فاکتورهای جامانده ( تعداد: {unsentCount.ToString()} ) :\n";
+                for (int j = 0; j < 50 && j < unsentCount; j++)
                 {
                     if (j != 0)
-                        s += " - ";
-                    s += dtX.Rows[j]["FactorNo"]?.ToString();
+                        unsentNumbers += " - ";
+                    unsentNumbers += unsentInvoices.Rows[j]["FactorNo"]?.ToString();
                 }
                 i++;
 
-                var dd = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-                var dr = dd.AddMilliseconds(minDateUnix)
+                var epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+                var dateText = epoch.AddMilliseconds(minDateUnix)
                     .ToString("HH:mm:ss yyyy/MM/dd", new System.Globalization.CultureInfo("fa-IR"));
-                var s1 = string.Format("کوچکترین تاریخ فاکتور بارگذاری شده، {0} می باشد." +
+                var message = string.Format("کوچکترین تاریخ فاکتور بارگذاری شده، {0} می باشد." +
                                       " جهت رعایت ترتیب توالی سریال ها و تاریخ فاکتورها، ابتدا فاکتورهای " +
-                                      "یک ماه گذشته با تاریخ کمتر از {0} را به ترتیب ارسال کنید.", dr);
-                result.Errors.Add(s1 + "\n" + s);
+                                      "یک ماه گذشته با تاریخ کمتر از {0} را به ترتیب ارسال کنید.", dateText);
+                result.Errors.Add(message + "\n" + unsentNumbers);
             }
             result.Valid = i == 0;
             return result;
@@ -102,13 +95,12 @@ namespace GaldaFen
         {
             ValidationResult valRes = new ValidationResult();
             valRes.Valid = false;
-            DateTime x = new DateTime(1970, 1, 1, 0, 0, 0, 0);
-            DateTime currDate = x.AddMilliseconds(currentDateUnix);
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, 0);
+            DateTime currDate = epoch.AddMilliseconds(currentDateUnix);
             DBInt dbInt = new DBInt("");
             List<string>  Factors = dbInt.getNextFactorByTaxId(taxId);
-            int ind = 0;
             // An empty list, or an empty first entry, counts as "no next invoice" and passes.
-            string nextFactor = Factors.Count > 0 ? Factors[ind] : "";
+            string nextFactor = Factors.Count > 0 ? Factors[0] : "";
             if (nextFactor == "")
             {
                 valRes.Valid = true;
