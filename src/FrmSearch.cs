@@ -4,9 +4,7 @@ public class FrmSearch : Form
 {
 	private System.ComponentModel.IContainer components;
 
-	protected internal System.Windows.Forms.TextBox txtMCPassword;
-
-	private System.Windows.Forms.Label lblMCPassword;
+	private System.Windows.Forms.Label lblFactorNo;
 
 	private System.Windows.Forms.Button btnShow;
 
@@ -46,16 +44,16 @@ public class FrmSearch : Form
 	private void InitializeComponent()
 	{
 		System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(GaldaFen.FrmSearch));
-		lblMCPassword = new System.Windows.Forms.Label();
+		lblFactorNo = new System.Windows.Forms.Label();
 		btnShow = new System.Windows.Forms.Button();
 		txtSearch = new System.Windows.Forms.TextBox();
 		SuspendLayout();
-		lblMCPassword.AutoSize = true;
-		lblMCPassword.Location = new System.Drawing.Point(4, 11);
-		lblMCPassword.Name = "lblMCPassword";
-		lblMCPassword.Size = new System.Drawing.Size(73, 15);
-		lblMCPassword.TabIndex = 7;
-		lblMCPassword.Text = "شماره فاکتور:";
+		lblFactorNo.AutoSize = true;
+		lblFactorNo.Location = new System.Drawing.Point(4, 11);
+		lblFactorNo.Name = "lblFactorNo";
+		lblFactorNo.Size = new System.Drawing.Size(73, 15);
+		lblFactorNo.TabIndex = 7;
+		lblFactorNo.Text = "شماره فاکتور:";
 		btnShow.DialogResult = System.Windows.Forms.DialogResult.OK;
 		btnShow.Location = new System.Drawing.Point(242, 40);
 		btnShow.Name = "btnShow";
@@ -77,7 +75,7 @@ public class FrmSearch : Form
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		base.ClientSize = new System.Drawing.Size(325, 74);
 		base.Controls.Add(txtSearch);
-		base.Controls.Add(lblMCPassword);
+		base.Controls.Add(lblFactorNo);
 		base.Controls.Add(btnShow);
 		base.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
 		base.Margin = new System.Windows.Forms.Padding(3, 2, 3, 2);

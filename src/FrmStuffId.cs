@@ -10,19 +10,19 @@ public class FrmStuffId : Form
 {
 	private System.ComponentModel.IContainer components;
 
-	private System.Windows.Forms.Button btnShowManualCancellationTab;
+	private System.Windows.Forms.Button btnCheckStuffIds;
 
 	private System.Windows.Forms.Label lblFactorNo;
 
 	protected internal System.Windows.Forms.TextBox txtFactorNo;
 	private DBInt dBInt = new DBInt("");
-	private System.Windows.Forms.Label label1;
+	private System.Windows.Forms.Label lblFactorType;
 
 	private System.Windows.Forms.ComboBox cmbFactorType;
 
 	private System.Windows.Forms.ComboBox cmbFpid;
 
-	private System.Windows.Forms.Label label2;
+	private System.Windows.Forms.Label lblFpid;
 
 	private System.Windows.Forms.DataGridView dgvStuffDetails;
 
@@ -49,8 +49,7 @@ public class FrmStuffId : Form
 		dictionary.Add("فروش", 1);
 		dictionary.Add("یرگشت از فروش", 3);
 		dictionary.Add("خدمات", 5);
-		Dictionary<string, int> dataSource = dictionary;
-		cmbFactorType.DataSource = new BindingSource(dataSource, null);
+		cmbFactorType.DataSource = new BindingSource(dictionary, null);
 		cmbFactorType.DisplayMember = "Key";
 		cmbFactorType.ValueMember = "Value";
 	}
@@ -63,7 +62,7 @@ public class FrmStuffId : Form
 		// selected.
 		cmbFpid.SelectedIndex = cmbFpid.Items.Count - 1;
 	}
-	private async void btnShowManualCancellationTab_Click(object sender, EventArgs e)
+	private async void btnCheckStuffIds_Click(object sender, EventArgs e)
 	{
 		// Inputs stay disabled while the lookup awaits, so the query values can't change mid-run;
 		// both exits below re-enable them.
@@ -76,18 +75,16 @@ public class FrmStuffId : Form
 		}
 		DataTable factorArticles = dBInt.getFactorArticles(txtFactorNo.Text.Trim(),(cmbFactorType.SelectedValue).ToString(),(cmbFpid.SelectedValue).ToString());
 		List<StuffDetails> stuffDetailslist = new List<StuffDetails>();
-		StuffDetails emptyStuffDetails = new StuffDetails();
 		// Articles are looked up one at a time, each awaiting its own stuffDetails request by
 		// TaxCode.
 		foreach (DataRow article in factorArticles.Rows)
 		{
-			List<StuffDetails> stuffDetails = new List<StuffDetails>();
-			stuffDetails = await Utils.stuffDetails(article["TaxCode"].ToString());
+			List<StuffDetails> stuffDetails = await Utils.stuffDetails(article["TaxCode"].ToString());
 			// An article with no returned details still gets one placeholder row holding only its
 			// code and name, so it shows up in the grid for highlighting.
 			if (stuffDetails.Count == 0)
 			{
-				emptyStuffDetails = new StuffDetails();
+				StuffDetails emptyStuffDetails = new StuffDetails();
 				emptyStuffDetails.ArticleMerchandiseCode = codepageConvertor.fromTadbir(article["Code"].ToString());
 				emptyStuffDetails.ArticleMerchandiseName = codepageConvertor.fromTadbir(article["Name"].ToString());
 				stuffDetails.Add(emptyStuffDetails);
@@ -135,23 +132,23 @@ public class FrmStuffId : Form
 	private void InitializeComponent()
 	{
 		System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(GaldaFen.FrmStuffId));
-		btnShowManualCancellationTab = new System.Windows.Forms.Button();
+		btnCheckStuffIds = new System.Windows.Forms.Button();
 		lblFactorNo = new System.Windows.Forms.Label();
 		txtFactorNo = new System.Windows.Forms.TextBox();
-		label1 = new System.Windows.Forms.Label();
+		lblFactorType = new System.Windows.Forms.Label();
 		cmbFactorType =  new ComboBox();
 		cmbFpid = new System.Windows.Forms.ComboBox();
-		label2 = new System.Windows.Forms.Label();
+		lblFpid = new System.Windows.Forms.Label();
 		dgvStuffDetails = new System.Windows.Forms.DataGridView();
 		((System.ComponentModel.ISupportInitialize)dgvStuffDetails).BeginInit();
 		SuspendLayout();
-		btnShowManualCancellationTab.Location = new System.Drawing.Point(652, 27);
-		btnShowManualCancellationTab.Name = "btnShowManualCancellationTab";
-		btnShowManualCancellationTab.Size = new System.Drawing.Size(73, 23);
-		btnShowManualCancellationTab.TabIndex = 18;
-		btnShowManualCancellationTab.Text = "بررسی";
-		btnShowManualCancellationTab.UseVisualStyleBackColor = true;
-		btnShowManualCancellationTab.Click += new System.EventHandler(btnShowManualCancellationTab_Click);
+		btnCheckStuffIds.Location = new System.Drawing.Point(652, 27);
+		btnCheckStuffIds.Name = "btnCheckStuffIds";
+		btnCheckStuffIds.Size = new System.Drawing.Size(73, 23);
+		btnCheckStuffIds.TabIndex = 18;
+		btnCheckStuffIds.Text = "بررسی";
+		btnCheckStuffIds.UseVisualStyleBackColor = true;
+		btnCheckStuffIds.Click += new System.EventHandler(btnCheckStuffIds_Click);
 		lblFactorNo.AutoSize = true;
 		lblFactorNo.Location = new System.Drawing.Point(14, 9);
 		lblFactorNo.Name = "lblFactorNo";
@@ -162,12 +159,12 @@ public class FrmStuffId : Form
 		txtFactorNo.Name = "txtFactorNo";
 		txtFactorNo.Size = new System.Drawing.Size(192, 23);
 		txtFactorNo.TabIndex = 19;
-		label1.AutoSize = true;
-		label1.Location = new System.Drawing.Point(228, 9);
-		label1.Name = "label1";
-		label1.Size = new System.Drawing.Size(40, 15);
-		label1.TabIndex = 22;
-		label1.Text = "فاکتور:";
+		lblFactorType.AutoSize = true;
+		lblFactorType.Location = new System.Drawing.Point(228, 9);
+		lblFactorType.Name = "lblFactorType";
+		lblFactorType.Size = new System.Drawing.Size(40, 15);
+		lblFactorType.TabIndex = 22;
+		lblFactorType.Text = "فاکتور:";
 		cmbFactorType.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 		cmbFactorType.FormattingEnabled = true;
 		cmbFactorType.Location = new System.Drawing.Point(228, 27);
@@ -181,12 +178,12 @@ public class FrmStuffId : Form
 		cmbFpid.Name = "cmbFpid";
 		cmbFpid.Size = new System.Drawing.Size(192, 23);
 		cmbFpid.TabIndex = 101;
-		label2.AutoSize = true;
-		label2.Location = new System.Drawing.Point(438, 9);
-		label2.Name = "label2";
-		label2.Size = new System.Drawing.Size(59, 15);
-		label2.TabIndex = 102;
-		label2.Text = "دوره مالی:";
+		lblFpid.AutoSize = true;
+		lblFpid.Location = new System.Drawing.Point(438, 9);
+		lblFpid.Name = "lblFpid";
+		lblFpid.Size = new System.Drawing.Size(59, 15);
+		lblFpid.TabIndex = 102;
+		lblFpid.Text = "دوره مالی:";
 		dgvStuffDetails.AllowUserToAddRows = false;
 		dgvStuffDetails.AllowUserToDeleteRows = false;
 		dgvStuffDetails.AllowUserToResizeColumns = false;
@@ -208,11 +205,11 @@ public class FrmStuffId : Form
 		base.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 		base.ClientSize = new System.Drawing.Size(892, 317);
 		base.Controls.Add(dgvStuffDetails);
-		base.Controls.Add(label2);
+		base.Controls.Add(lblFpid);
 		base.Controls.Add(cmbFpid);
 		base.Controls.Add(cmbFactorType);
-		base.Controls.Add(label1);
-		base.Controls.Add(btnShowManualCancellationTab);
+		base.Controls.Add(lblFactorType);
+		base.Controls.Add(btnCheckStuffIds);
 		base.Controls.Add(lblFactorNo);
 		base.Controls.Add(txtFactorNo);
 		base.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;

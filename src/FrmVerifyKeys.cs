@@ -39,8 +39,7 @@ public class FrmVerifyKeys : Form
 		{
 			return;
 		}
-		string text = File.ReadAllText(openFileDialog.FileName);
-		txtPrivateKey.Text = text;
+		txtPrivateKey.Text = File.ReadAllText(openFileDialog.FileName);
 	}
 	private void btnReadPublicKeyFromFile_Click(object sender, EventArgs e)
 	{
@@ -49,8 +48,7 @@ public class FrmVerifyKeys : Form
 		{
 			return;
 		}
-		string text = File.ReadAllText(openFileDialog.FileName);
-		txtPublicKey.Text = text;
+		txtPublicKey.Text = File.ReadAllText(openFileDialog.FileName);
 	}
 	/// <summary>
 	/// The two keys count as a pair when their moduli are equal; exponents are not compared.
@@ -63,20 +61,19 @@ public class FrmVerifyKeys : Form
 		publicKey = publicKey.Replace("-----END PUBLIC KEY-----", "");
 		publicKey = publicKey.Replace("\r\n", "");
 		privateKey = privateKey.Replace("\r\n", "");
-		using RSA rSACng = RSA.Create();
-		using RSACryptoServiceProvider rSACryptoServiceProvider = new RSACryptoServiceProvider();
+		using RSA publicKeyRsa = RSA.Create();
+		using RSACryptoServiceProvider privateKeyRsa = new RSACryptoServiceProvider();
 		try
 		{
 			// The base64 body must be DER SubjectPublicKeyInfo. A key that is not RSA fails this
 			// cast and is reported as an invalid public key.
-			RsaKeyParameters rsaKeyParameters = (Org.BouncyCastle.Crypto.Parameters.RsaKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKey));
+			RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKey));
 			RSAParameters rSAParameters = default(RSAParameters);
 			// ToByteArrayUnsigned drops the sign byte, giving the unsigned big-endian bytes
 			// RSAParameters expects.
 			rSAParameters.Modulus = rsaKeyParameters.Modulus.ToByteArrayUnsigned();
 			rSAParameters.Exponent = rsaKeyParameters.Exponent.ToByteArrayUnsigned();
-			RSAParameters parameters = rSAParameters;
-			rSACng.ImportParameters(parameters);
+			publicKeyRsa.ImportParameters(rSAParameters);
 		}
 		catch
 		{
@@ -91,7 +88,7 @@ public class FrmVerifyKeys : Form
 			// an invalid private key.
 			object privateKeyObject = pemReader.ReadObject();
 			RSAParameters parameters2 = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)(privateKeyObject is AsymmetricCipherKeyPair keyPair ? keyPair.Private : privateKeyObject));
-			rSACryptoServiceProvider.ImportParameters(parameters2);
+			privateKeyRsa.ImportParameters(parameters2);
 		}
 		catch
 		{
@@ -100,7 +97,7 @@ public class FrmVerifyKeys : Form
 		}
 		// The moduli are compared as base64 strings, which compares the bytes by value rather than
 		// the array references.
-		if (Convert.ToBase64String(rSACng.ExportParameters(includePrivateParameters: false).Modulus) == Convert.ToBase64String(rSACryptoServiceProvider.ExportParameters(includePrivateParameters: false).Modulus))
+		if (Convert.ToBase64String(publicKeyRsa.ExportParameters(includePrivateParameters: false).Modulus) == Convert.ToBase64String(privateKeyRsa.ExportParameters(includePrivateParameters: false).Modulus))
 		{
 			MessageBox.Show("کلید خصوصی و عمومی انتخاب شده با هم مطابقت دارند.", "نتیجه بررسی کلیدها", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
 		}

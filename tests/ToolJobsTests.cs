@@ -97,7 +97,7 @@ public class ToolJobsTests
         form.Show();
         var grid = C<DataGridView>(form, "dgvStuffDetails");
         form.txtFactorNo.Text = "108";
-        Forms.Call(form, "btnShowManualCancellationTab_Click", null, EventArgs.Empty);
+        Forms.Call(form, "btnCheckStuffIds_Click", null, EventArgs.Empty);
         Forms.WaitUntil(() => form.txtFactorNo.Enabled);
         grid.Refresh();
         Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => ((CaptorModel.model.StuffDetails)r.DataBoundItem).ArticleMerchandiseCode == "1003");
@@ -105,14 +105,14 @@ public class ToolJobsTests
         Assert.Equal(System.Drawing.Color.PaleVioletRed, unknown.DefaultCellStyle.BackColor);
 
         form.txtFactorNo.Text = " ";
-        var texts = Dialogs.Capture(() => Forms.Call(form, "btnShowManualCancellationTab_Click", null, EventArgs.Empty));
+        var texts = Dialogs.Capture(() => Forms.Call(form, "btnCheckStuffIds_Click", null, EventArgs.Empty));
         Assert.Contains("شماره فاکتور را وارد کنید!", texts);
 
         // No fiscal period chosen: said, and the inputs are open again.
         form.txtFactorNo.Text = "108";
         var periods = C<ComboBox>(form, "cmbFpid");
         periods.DataSource = ((DataTable)periods.DataSource).Clone();
-        texts = Dialogs.Capture(() => Forms.Call(form, "btnShowManualCancellationTab_Click", null, EventArgs.Empty));
+        texts = Dialogs.Capture(() => Forms.Call(form, "btnCheckStuffIds_Click", null, EventArgs.Empty));
         Assert.Contains(texts, t => t.Contains("دوره مالی"));
         Assert.True(form.txtFactorNo.Enabled);
         form.Close();
