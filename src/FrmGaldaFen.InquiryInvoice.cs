@@ -45,12 +45,12 @@ namespace GaldaFen
                             // Errors get Type 1 and warnings Type 2 so both can share
                             // messageDataTable and still be told apart.
                             var errors = inquiryResults["error"].ToObject<List<TaxPayerResultMessage>>();
-                            errors.ToList().ForEach(c => c.Type = 1);
+                            errors.ToList().ForEach(c => c.Type = TaxPayerResultMessage.messageType.Error);
                             errors.ToList().ForEach(c => c.SPFId = SPID);
                             errors.ToList().ForEach(c => c.FPId = FPID);
 
                             var warnings = inquiryResults["warning"].ToObject<List<TaxPayerResultMessage>>();
-                            warnings.ToList().ForEach(c => c.Type = 2);
+                            warnings.ToList().ForEach(c => c.Type = TaxPayerResultMessage.messageType.Warning);
                             warnings.ToList().ForEach(c => c.SPFId = SPID);
                             warnings.ToList().ForEach(c => c.FPId = FPID);
 
@@ -68,7 +68,7 @@ namespace GaldaFen
                                 code = "5200",
                                 SPFId = SPID,
                                 FPId = FPID,
-                                Type = 1,
+                                Type = TaxPayerResultMessage.messageType.Error,
                                 message = res.Status
                             };
                             listmessage.Add(statusMessage);

@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 
 namespace GaldaFen.Tests;
 
-/// <summary>Loading, showing, sending and inquiring invoices on the main tab (issue 5).</summary>
+/// <summary>Loading, showing, sending and inquiring invoices on the main tab.</summary>
 [Collection("StandIns")]
 public class InvoiceJobsTests : IDisposable
 {

@@ -3,7 +3,7 @@ using GaldaFen.Properties;
 
 namespace GaldaFen.Tests;
 
-/// <summary>The start: login, company, token and the main window (issues 2 and 3).</summary>
+/// <summary>The start: login, company, token and the main window.</summary>
 [Collection("StandIns")]
 public class StartTests
 {

@@ -9,7 +9,7 @@ using TaxCollectData.Library.Business;
 
 namespace GaldaFen.Tests;
 
-/// <summary>The tool-strip jobs and the two hidden tabs (issue 6).</summary>
+/// <summary>The tool-strip jobs and the two hidden tabs.</summary>
 [Collection("StandIns")]
 public class ToolJobsTests
 {
