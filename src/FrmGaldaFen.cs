@@ -445,11 +445,10 @@ namespace GaldaFen
                     var uidAndFiscalId = new UidAndFiscalId(UId, RunTimeData.MemoryId);
 
                     lblLog.Text += "\n btnInquiry_Click step 3 : \n UId: " + UId + "\n referenceNumber: " + referenceNumber + "\n uidAndFiscalId: " + uidAndFiscalId.ToString();
-                    string tempDebug = "";
                     // Inquiries run one at a time on a worker thread. Awaiting each one keeps the
-                    // form responsive, and tempDebug is read only after that call has finished.
+                    // form responsive.
                     await Task.Run(() => InquiryInvoice(uidAndFiscalId, CurrentedHeader, UId, referenceNumber, spid, fpid));
-                    lblLog.Text += "\n btnInquiry_Click next step : " + tempDebug;
+                    lblLog.Text += "\n btnInquiry_Click next step : ";
                     selectedRowCount++;
 
 

@@ -68,12 +68,12 @@ public class FrmVerifyKeys : Form
 			// The base64 body must be DER SubjectPublicKeyInfo. A key that is not RSA fails this
 			// cast and is reported as an invalid public key.
 			RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKey));
-			RSAParameters rSAParameters = default(RSAParameters);
+			RSAParameters publicKeyParameters = default(RSAParameters);
 			// ToByteArrayUnsigned drops the sign byte, giving the unsigned big-endian bytes
 			// RSAParameters expects.
-			rSAParameters.Modulus = rsaKeyParameters.Modulus.ToByteArrayUnsigned();
-			rSAParameters.Exponent = rsaKeyParameters.Exponent.ToByteArrayUnsigned();
-			publicKeyRsa.ImportParameters(rSAParameters);
+			publicKeyParameters.Modulus = rsaKeyParameters.Modulus.ToByteArrayUnsigned();
+			publicKeyParameters.Exponent = rsaKeyParameters.Exponent.ToByteArrayUnsigned();
+			publicKeyRsa.ImportParameters(publicKeyParameters);
 		}
 		catch
 		{
@@ -87,8 +87,8 @@ public class FrmVerifyKeys : Form
 			// other object that is not RsaPrivateCrtKeyParameters fails this cast and is reported as
 			// an invalid private key.
 			object privateKeyObject = pemReader.ReadObject();
-			RSAParameters parameters2 = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)(privateKeyObject is AsymmetricCipherKeyPair keyPair ? keyPair.Private : privateKeyObject));
-			privateKeyRsa.ImportParameters(parameters2);
+			RSAParameters privateKeyParameters = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)(privateKeyObject is AsymmetricCipherKeyPair keyPair ? keyPair.Private : privateKeyObject));
+			privateKeyRsa.ImportParameters(privateKeyParameters);
 		}
 		catch
 		{
